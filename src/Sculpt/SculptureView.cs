@@ -433,7 +433,7 @@ public sealed class SculptureView
         {
             foreach (var layer in auto.Layers)
             {
-                if (layer.Type != EnvelopeType.Tone || layer.IsHit || layer.Points.Count < 2) continue;
+                if (layer.Type != Articulation.Voiced || layer.IsHit || layer.Points.Count < 2) continue;
                 var pts = new LinePoint[layer.Points.Count];
                 // Drawn in the opposite colour so they stand apart from the tube.
                 for (int i = 0; i < pts.Length; i++)

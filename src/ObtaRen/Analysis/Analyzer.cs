@@ -136,7 +136,8 @@ public static class Analyzer {
             Resonances = FindResonances(x, pitch, period, loudness),
             EnvFast = envFast,
             EnvSlowDb = envSlowDb,
-            Samples = x
+            Samples = x,
+            FormantFrames = FormantAnalyzer.Analyze(x, count)
         };
     }
 

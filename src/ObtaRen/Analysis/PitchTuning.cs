@@ -23,7 +23,7 @@ public static class PitchTuning
     {
         double e = double.NegativeInfinity;
         foreach (var l in s.Layers)
-            if (l.Type == Model.LayerType.Spectrogram && !l.IsHit)
+            if (l.Type == Model.Articulation.Voiced && !l.IsHit)
                 foreach (var p in l.Points)
                     if (p.Saturation >= 0.5) e = Math.Max(e, p.LoudnessDb);
         return e;
@@ -53,7 +53,7 @@ public static class PitchTuning
         var xs = new List<(double C, double W)>();
         foreach (var l in s.Layers)
         {
-            if (l.Type != Model.LayerType.Spectrogram || l.IsHit || l.Points.Count == 0) continue;
+            if (l.Type != Model.Articulation.Voiced || l.IsHit || l.Points.Count == 0) continue;
             var line = PitchLine.Of(l.Points, maxDb);
             for (int i = 0; i < line.Count; i++)
                 if (line.Amp[i] > 0) xs.Add((line.Cents[i], line.Weight(i)));
@@ -74,14 +74,14 @@ public static class PitchTuning
         // With nothing to do, or no ribbon of 3 or more points, the same instance is returned.
         // AutoTuned relies on that reference check.
         if (amount <= 0 && steady <= 0
-            || !s.Layers.Any(l => l.Type == Model.LayerType.Spectrogram && !l.IsHit && l.Points.Count >= 3)) return s;
+            || !s.Layers.Any(l => l.Type == Model.Articulation.Voiced && !l.IsHit && l.Points.Count >= 3)) return s;
         double maxDb = LoudestTonalDb(s);
         if (double.IsNegativeInfinity(maxDb)) return s;
         double centre = PitchCentreCents(s);
         var tuned = s.Clone();
         foreach (var l in tuned.Layers)
         {
-            if (l.Type != Model.LayerType.Spectrogram || l.IsHit || l.Points.Count < 3) continue;
+            if (l.Type != Model.Articulation.Voiced || l.IsHit || l.Points.Count < 3) continue;
             var pts = l.Points;
             double t0 = pts[0].Time, t1 = pts[^1].Time;
             if (t1 <= t0) continue;
@@ -233,7 +233,7 @@ public static class PitchTuning
         for (int i = 0; i < s.Layers.Count; i++)
         {
             var l = s.Layers[i];
-            if (l.Type != Model.LayerType.Spectrogram || l.IsHit || l.Points.Count < 3) continue;
+            if (l.Type != Model.Articulation.Voiced || l.IsHit || l.Points.Count < 3) continue;
             var line = PitchLine.Of(l.Points, maxDb);
             foreach (var (start, end, cents) in NotesOf(line))
                 result.Add((i, line.T0 + start * PitchLine.Step, line.T0 + end * PitchLine.Step, cents - centre));
@@ -301,7 +301,7 @@ public static class PitchTuning
         double Pull(double c, double to) => c + r * (to - c);
         foreach (var l in s.Layers)
         {
-            if (l.Type != Model.LayerType.Spectrogram || l.IsHit || l.Points.Count == 0) continue;
+            if (l.Type != Model.Articulation.Voiced || l.IsHit || l.Points.Count == 0) continue;
             var pts = l.Points;
             var output = new List<Model.Point>(pts.Count + 8);
             for (int i = 0; i < pts.Count; i++)

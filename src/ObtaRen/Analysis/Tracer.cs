@@ -630,7 +630,7 @@ public static class Tracer
             if (re < len - 1) keep.Add(re + 1);
         }
 
-        var layer = new Layer { Type = pitched ? Articulation.Phoneme : Articulation.Noise };
+        var layer = new Layer { Type = pitched ? Articulation.Voiced : Articulation.Noise };
         foreach (int i in keep)
             layer.Points.Add(new Point
             {
@@ -643,8 +643,8 @@ public static class Tracer
                 Texture = o.Texture,
                 Modulation = new Modulation { Target = tgt[i], RateHz = Math.Round(md[i], 2), Depth = Math.Round(dp[i], 2) },
                 Shape = shape[i].Select(v => Math.Round(v, 1)).ToArray(),
-                Formants = mouth != null ? mouth[i].Select(Math.Round).ToArray() : null,
-                Type = sat[i] >= 0.5 ? Articulation.Phoneme : Articulation.Noise,
+                Formants = mouth != null ? mouth[i].Select(v => Math.Round(v)).ToArray() : null,
+                Type = sat[i] >= 0.5 ? Articulation.Voiced : Articulation.Noise,
                 Interpolation = Interp.Linear,
             });
         return layer;

@@ -80,61 +80,8 @@ public static class Mp3
 	public static void FromWav(string wavPath, string mp3Path, string? title = null)
 	{
 		using var f = File.OpenRead(wavPath);
-		using var b = new BinaryReader(f);
-		if (System.Text.Encoding.ASCII.GetString(b.ReadBytes(4)) != "RIFF")
-			throw new InvalidDataException("Not a RIFF file.");
-		// The RIFF size is skipped; chunk sizes and the file length bound the walk instead.
-		b.ReadUInt32();
-		if (System.Text.Encoding.ASCII.GetString(b.ReadBytes(4)) != "WAVE")
-			throw new InvalidDataException("Not a WAVE file.");
-		int format = 0, channels = 0, rate = 0, bits = 0;
-		long dataStart = -1, dataLen = 0;
-		while (f.Position + 8 <= f.Length)
-		{
-			var id = System.Text.Encoding.ASCII.GetString(b.ReadBytes(4));
-			uint size = b.ReadUInt32();
-			// RIFF chunks are word-aligned, so an odd size carries one pad byte.
-			long next = f.Position + size + (size & 1);
-			if (id == "fmt ")
-			{
-				format = b.ReadUInt16();
-				channels = b.ReadUInt16();
-				rate = (int)b.ReadUInt32();
-				// Byte rate and block align are skipped; the frame size is rebuilt from bits and
-				// channels.
-				b.ReadUInt32();
-				b.ReadUInt16();
-				bits = b.ReadUInt16();
-				// Only an extension of at least 40 bytes holds the sub-format GUID, whose first
-				// two bytes give the real format code.
-				if (format == 0xFFFE && size >= 40)
-				{   // extensible: the real format is the first field of the guid
-					b.ReadUInt16();
-					b.ReadUInt16();   // valid bits
-					b.ReadUInt32();   // channel mask
-					format = b.ReadUInt16();
-				}
-			}
-			else if (id == "data")
-			{
-				dataStart = f.Position;
-				// A size of uint.MaxValue means unknown length, and any data chunk is clamped to
-				// what the file actually holds.
-				dataLen = Math.Min(size == uint.MaxValue ? long.MaxValue : size,
-					f.Length - f.Position);
-				break;
-			}
-			// A chunk that claims to run past the end of the file stops the walk rather than
-			// seeking beyond it.
-			if (next > f.Length) break;
-			f.Position = next;
-		}
-		if (dataStart < 0 || channels <= 0 || rate <= 0)
-			throw new InvalidDataException("No audio in the WAV.");
+		var (format, channels, rate, bits, dataLen) = Wav.ReadLayout(f);
 		bool isFloat = format == 3;
-		bool isPcm = format == 1 && bits is 16 or 24 or 32;
-		if (!isPcm && !(isFloat && bits == 32))
-			throw new InvalidDataException($"Unsupported WAV ({format}, {bits}-bit).");
 		int bytes = bits / 8;
 		int frame = bytes * channels;
 		// A trailing partial frame is dropped: 1001 bytes of 16-bit stereo gives 250 frames.
@@ -162,20 +109,13 @@ public static class Mp3
 			for (int i = 0; i < decoded; i++)
 			{
 				int at = i * frame;
-				l[i] = Sample(raw, at, bytes, isFloat);
-				if (outCh == 2) r[i] = Sample(raw, at + bytes, bytes, isFloat);
+				l[i] = Wav.Sample(raw, at, bytes, isFloat);
+				if (outCh == 2) r[i] = Wav.Sample(raw, at + bytes, bytes, isFloat);
 			}
 			readFrames += decoded;
 			return decoded;
 		});
 	}
-
-	static float Sample(byte[] b, int o, int bytes, bool isFloat) => bytes switch
-	{
-		2 => BitConverter.ToInt16(b, o) / 32768f,
-		3 => ((b[o] | b[o + 1] << 8 | b[o + 2] << 16) << 8 >> 8) / 8388608f,
-		_ => isFloat ? BitConverter.ToSingle(b, o) : BitConverter.ToInt32(b, o) / 2147483648f,
-	};
 
 	/// <summary>fill returns how many frames it wrote into l (and r when stereo).</summary>
 	static void Write(string path, int channels, int rate, string? title,

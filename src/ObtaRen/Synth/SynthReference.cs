@@ -227,12 +227,12 @@ public static class SynthReference
 			s.ModTarget = mA.Target;
 			s.ModRate = L(mA.RateHz, mB.RateHz);
 			s.ModDepth = L(mA.Depth, mB.Depth);
-		} else if (mA.Target == ModTarget.Off) {
+		} else if (mA.Target == ModTarget.None) {
 			// Fading in: B's target and rate, depth rising from zero.
 			s.ModTarget = mB.Target;
 			s.ModRate = mB.RateHz;
 			s.ModDepth = mB.Depth * u;
-		} else if (mB.Target == ModTarget.Off) {
+		} else if (mB.Target == ModTarget.None) {
 			// Fading out: A's target and rate, depth falling to zero.
 			s.ModTarget = mA.Target;
 			s.ModRate = mA.RateHz;

@@ -21,7 +21,7 @@ public static class VocalTract
     public static readonly double[] Neutral = [500.0, 1500.0, 2500.0];
 
     /// <summary>The range each formant reaches on its axis.</summary>
-    public static readonly (double Min, double Max)[] Range = [(150.0, 1200.0), (500.0, 3000.0), (1300.0, 4000.0)];
+    public static readonly (double Lo, double Hi)[] Range = [(150.0, 1200.0), (500.0, 3000.0), (1300.0, 4000.0)];
 
     /// <summary>The ceiling <see cref="Voiceness"/> scales by, clamped to [0,1].</summary>
     public static double Top = 1.0;
