@@ -746,7 +746,7 @@ public sealed partial class Sculptor
 		square[2] = new LinePoint(at + new Vec3(h, h, 0), col, 0.0012f);
 		square[3] = new LinePoint(at + new Vec3(-h, h, 0), col, 0.0012f);
 		square[4] = square[0];
-		Lines.Add(ref square);
+		Lines.Add(square);
 	}
 
 	static void Circle(Vec3 c, Vec3 u, Vec3 v, float r, Color32 col, float thickness, int points = 33)

@@ -221,6 +221,9 @@ public sealed partial class Sculptor
 	private readonly Grab?[] grabs = new Grab?[2];
 	private float lastSep = float.NaN, lastStartX = float.NaN;
 
+	/// <summary>Whether this tool's hand holds a timeline grab (right = 0, left = 1).</summary>
+	bool IsGrabbing(Tool tool) => grabs[tool == right ? 0 : 1] is not null;
+
 	/// <summary>
 	/// Mode groups for the menu, in display order; each mode belongs to one group.
 	/// </summary>
