@@ -174,7 +174,11 @@ public static class Input
 /// <summary>Nothing pushes onto the hierarchy, so local is world.</summary>
 public static class Hierarchy
 {
-    public static Vec3 ToLocal(Vec3 worldPoint) => worldPoint;
+    static readonly Stack<Matrix> stack = new();
+
+    public static void Push(Matrix transform) => stack.Push(stack.Count > 0 ? transform * stack.Peek() : transform);
+    public static void Pop() => stack.Pop();
+    public static Vec3 ToLocal(Vec3 worldPoint) => stack.Count > 0 ? stack.Peek().Inverse.Transform(worldPoint) : worldPoint;
 }
 
 public static class UI
