@@ -76,10 +76,10 @@ public sealed class MusicMixer
     private long voiceCounter;
     private const int FadeSlots = 8;
     private readonly double[] liveBuf = new double[256];
-    private readonly double[][] stage = Enumerable.Range(0, AmbisonicOrder.Channels).Select(_ => new double[Latency]).ToArray();
+    private readonly double[][] stage = Enumerable.Range(0, Ambisonics.Channels).Select(_ => new double[Latency]).ToArray();
     private readonly float[][] outPair = new float[2][];
     private readonly float[] monoR = new float[Latency];
-    private readonly double[][] held = Enumerable.Range(0, AmbisonicOrder.Channels).Select(_ => new double[Latency]).ToArray();
+    private readonly double[][] held = Enumerable.Range(0, Ambisonics.Channels).Select(_ => new double[Latency]).ToArray();
     /// <summary>
     /// Each entry is a re-fire waiting to start this chunk: track, note, velocity, hold left, gate,
     /// the sample it starts at, and the tag; at most MaxVoices per chunk, extras are dropped.
@@ -94,15 +94,15 @@ public sealed class MusicMixer
     private readonly Voice[] voices = new Voice[MaxVoices + FadeSlots];
 
     private readonly float[][] buses = NewChannels(MaxBuses); // one mono bus per track
-    private readonly float[][] bed = NewChannels(AmbisonicOrder.Channels);
+    private readonly float[][] bed = NewChannels(Ambisonics.Channels);
     private readonly bool[] busUsed = new bool[MaxBuses]; // which buses carried a voice this chunk
-    private readonly float[][] busGain = Enumerable.Range(0, MaxBuses).Select(_ => new float[AmbisonicOrder.Channels]).ToArray();
+    private readonly float[][] busGain = Enumerable.Range(0, MaxBuses).Select(_ => new float[Ambisonics.Channels]).ToArray();
     /// <summary>
     /// The sign carries the mode: a positive id means bed gains, a negative one stereo gains, so a
     /// mode switch starts fresh instead of ramping across modes.
     /// </summary>
     private readonly int[] busGainTrack = new int[MaxBuses]; // the track whose gains busGain[i] holds; zero = stale
-    private readonly float[] target = new float[AmbisonicOrder.Channels];
+    private readonly float[] target = new float[Ambisonics.Channels];
     private readonly float[] decL = new float[Latency], decR = new float[Latency];
     private readonly int[] levelIds = new int[MaxBuses];
     private readonly float[] levels = new float[MaxBuses];
@@ -173,8 +173,8 @@ public sealed class MusicMixer
             var gains = src.Gains;
             // A new source starts from its target gains, so its first chunk does not ramp in from
             // silence at the wrong position.
-            if (!src.GainsSet) { Array.Copy(target, gains, AmbisonicOrder.Channels); src.GainsSet = true; }
-            for (int c = 0; c < AmbisonicOrder.Channels; c++)
+            if (!src.GainsSet) { Array.Copy(target, gains, Ambisonics.Channels); src.GainsSet = true; }
+            for (int c = 0; c < Ambisonics.Channels; c++)
             {
                 float from = gains[c], step = (target[c] - from) / n;
                 gains[c] = target[c];
@@ -477,7 +477,7 @@ public sealed class MusicMixer
     }
 
     /// <summary>The mix to 16 ambisonic channels, with no decoder.</summary>
-    public void RenderAmbisonic(float[][] channels, int n) => RenderCore(n, MixOutput.Ambisonic, channels, AmbisonicOrder.Channels);
+    public void RenderAmbisonic(float[][] channels, int n) => RenderCore(n, MixOutput.Ambisonic, channels, Ambisonics.Channels);
 
     /// <summary>
     /// How the mixer shapes the output.
@@ -956,8 +956,8 @@ public sealed class MusicMixer
     {
         for (int c = 0; c < chCount; c++) Array.Clear(stage[c], 0, n);
         bool toBed = mode != MixOutput.Stereo;
-        if (toBed) for (int c = 0; c < AmbisonicOrder.Channels; c++) Array.Clear(bed[c], 0, n);
-        int nch = toBed ? AmbisonicOrder.Channels : 2;
+        if (toBed) for (int c = 0; c < Ambisonics.Channels; c++) Array.Clear(bed[c], 0, n);
+        int nch = toBed ? Ambisonics.Channels : 2;
 
         for (int i = 0; i < busCount; i++)
         {
@@ -1014,7 +1014,7 @@ public sealed class MusicMixer
             // Fade and duck are applied to the bed here, ramped across the chunk.
             if (fadeNow != 1f || fade != 1f || duckNow != 1f || d != 1f)
             {
-                for (int c = 0; c < AmbisonicOrder.Channels; c++)
+                for (int c = 0; c < Ambisonics.Channels; c++)
                 {
                     float[] b = bed[c];
                     for (int i = 0; i < n; i++)
@@ -1039,7 +1039,7 @@ public sealed class MusicMixer
         else if (mode == MixOutput.Ambisonic)
         {
             // The bed as output, each channel scaled by Ambisonics.ToSn3d.
-            for (int c = 0; c < AmbisonicOrder.Channels; c++)
+            for (int c = 0; c < Ambisonics.Channels; c++)
             {
                 float g = Ambisonics.ToSn3d(c);
                 var b = bed[c];

@@ -18,6 +18,7 @@ public static class StereoOut
         {
             if (OperatingSystem.IsAndroid()) return new AAudioOut(rate);
             if (OperatingSystem.IsWindows()) return new WaveOut(rate);
+            if (OperatingSystem.IsLinux()) return new FileOut(rate);
             error = "No direct stereo output on this platform.";
         }
         catch (Exception ex) { error = "Could not open the stereo output: " + ex.Message; }

@@ -183,7 +183,7 @@ public static class TutorialConfig
             // Each narration extension is tried in turn. Every stream that opens is disposed
             // straight away through the helper, which returns true so the call can sit inside the
             // Count predicate.
-            int n = new[] { ".mp3", ".wav" }.Count(e => asm.GetManifestResourceStream("narration/" + s.Id + e) is { } rs && Dispose(rs));
+            int n = Narration.Extensions.Count(e => asm.GetManifestResourceStream("narration/" + s.Id + e) is { } rs && Dispose(rs));
             // Zero matches means no recording for the step, one is correct, and more than one
             // means both formats are present.
             if (n == 0) p.Add(s.Id + ": no recording (sculpt\\Narration\\" + s.Id + ".mp3; a silent placeholder will do)");
