@@ -1,6 +1,7 @@
 using ObtaRen.Analysis;
 using Sculpt;
 using Sculpt.Spatial;
+using Sculpt.Tutorial;
 using StereoKit;
 
 // --analyse <folder>: the library's stored analyses, without starting StereoKit.
@@ -27,10 +28,14 @@ var player = new StreamPlayer();
 view.Build(sound);
 player.SetSound(sound);
 
-// The sculpture stands half a metre ahead, below the eyes.
+// The sculpture stands half a metre ahead, below the eyes; the editor's first lesson plays once over it.
 Matrix editor = Matrix.T(0, -0.3f, -0.5f);
+Vec3 focus = editor.Transform(new Vec3(0, SculptureView.Height / 2, 0));
+DemoPlayer? lesson = new(Demo.For("timeline", focus, first: true));
 SK.Run(() =>
 {
+    lesson?.Update((float)Time.Step, Gaze.AtAny(focus), focus);
+    sculptor.Ghost = lesson?.Hands;
     Hierarchy.Push(editor);
     if (sculptor.Step(sound, view) is { } edited) { sound = edited; view.Build(sound); player.SetSound(sound); }
     if (sculptor.LoopStartAt is not null || sculptor.LoopEndAt is not null)
@@ -39,6 +44,12 @@ SK.Run(() =>
     player.Scrub(sculptor.ScrubSec);
     player.Preview(sculptor.PreviewRange);
     view.Draw(player.PlayheadSec, sound.Loop is { } loop ? (loop.StartSec, loop.EndSec) : null);
+    if (lesson is not null)
+    {
+        lesson.Draw(Hierarchy.ToLocal(Input.Head.position));
+        Text.Add(lesson.Subtitle, Matrix.T(0, SculptureView.Height + 0.05f, 0), TextStyles.Tip);
+        if (lesson.Now == DemoPlayer.Phase.Done) { lesson.Stop(); sculptor.Ghost = null; lesson = null; }
+    }
     Hierarchy.Pop();
     player.SetPosition(editor.Transform(Vec3.Zero));
     AudioOut.Update();

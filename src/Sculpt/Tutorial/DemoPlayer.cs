@@ -46,6 +46,19 @@ public sealed class Demo
 	public Vec3 Focus;
 	/// <summary>The steps, played in order.</summary>
 	public readonly List<DemoStep> Steps = new();
+
+	/// <summary>
+	/// A training's lesson: a step per TutorialConfig step, speaking that step's line; the first lesson a user
+	/// sees ends with "your turn". The steps' hand key frames are missing art, so their hands are left empty.
+	/// </summary>
+	public static Demo For(string training, Vec3 focus, bool first = false)
+	{
+		var steps = TutorialConfig.Steps.Where(s => s.Training == training).ToList();
+		var demo = new Demo { Id = training, Title = TutorialConfig.TitleOf(steps[0].Id), Focus = focus };
+		demo.Steps.AddRange(steps.Select(s => new DemoStep(s.Id, 0)));
+		if (first) demo.Steps.Add(new DemoStep("common_your_turn", 3.2f));
+		return demo;
+	}
 }
 
 /// <summary>
