@@ -1,5 +1,7 @@
 using ObtaRen.Analysis;
 using Sculpt;
+using Sculpt.Music;
+using Sculpt.Spatial;
 using StereoKit;
 
 // --analyse <folder>: the library's stored analyses, without starting StereoKit.
@@ -11,6 +13,18 @@ if (args is ["--analyse", var folder])
 
 if (!SK.Initialize(new SKSettings { appName = "Sculpt" })) return;
 TextStyles.Load(null);
+
+// The song opens on the last autosave, else the intro, its library sounds made as the library makes them, and plays.
+AudioOut.Start();
+var session = new MusicSession(AudioOut.Mixer);
+var autosave = SongFile.ReadAutosave();
+Song song = autosave?.Song ?? SongFile.LoadIntro();
+if (MidiSong.NeedsSounds(song))
+    MidiSong.FillSounds(song, f => Pipeline.SculptAuto(Pipeline.LoadLibrary(f).analysis, new SculptSettings()).result,
+        f => Pipeline.Library().FirstOrDefault(e => e.File == f)?.Name ?? f);
+session.LoadSong(song);
+session.PlaySong(0);
+double savedAt = 0;
 
 // Sculpt opens on the bundled sample.
 var settings = new SculptSettings();
@@ -26,6 +40,8 @@ view.Build(sound);
 Matrix editor = Matrix.T(0, -0.3f, -0.5f);
 SK.Run(() =>
 {
+    // The song is kept every half minute, and at the end.
+    if (Time.Total - savedAt >= 30) { savedAt = Time.Total; SongFile.WriteAutosave(SongFile.Snapshot(session.Song, autosave?.Name)); }
     Hierarchy.Push(editor);
     if (sculptor.Step(sound, view) is { } edited) { sound = edited; view.Build(sound); }
     if (sculptor.LoopStartAt is not null || sculptor.LoopEndAt is not null)
@@ -34,4 +50,6 @@ SK.Run(() =>
     view.Draw(null, sound.Loop is { } loop ? (loop.StartSec, loop.EndSec) : null);
     Hierarchy.Pop();
 });
+SongFile.WriteAutosave(SongFile.Snapshot(session.Song, autosave?.Name));
+AudioOut.Stop();
 SK.Shutdown();

@@ -1,6 +1,6 @@
 using System.Numerics;
 using ObtaRen.Audio;
-using ObtaRen.Audio.Wav;
+using static ObtaRen.Audio.Wav;
 using ObtaRen.Model;
 
 namespace Sculpt.Music;
@@ -194,7 +194,7 @@ public static class SongExport
     {
         const int Chunk = 256;
         mixer.ResetForRender();
-        mixer.Output = format == Format.Ambisonic ? MusicMixer.MixOutput.Ambisonics
+        mixer.Output = format == Format.Ambisonic ? MusicMixer.MixOutput.Ambisonic
                                                   : MusicMixer.MixOutput.Stereo;
         mixer.OutputGain = gain;
         mixer.Limiter = limiter;

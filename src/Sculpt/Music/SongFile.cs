@@ -244,7 +244,7 @@ public static class SongFile
         return new SongData(
             Version, song.Bpm, song.KeyRoot, song.Scale, song.Snap, song.SnapBeats,
             song.Meter.Top, song.Meter.Bottom, song.FadeInSec, song.FadeOutSec, sounds.ById, tracks, sectionData,
-            song.Chain.Select(sections.IndexOf).ToList(), song.EditIndex, name, song.Minor,
+            song.Chain.Select(s => sections.IndexOf(s)).ToList(), song.EditIndex, name, song.Minor,
             song.PitchShortNotes);
     }
 
