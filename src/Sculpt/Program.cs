@@ -2,6 +2,7 @@ using ObtaRen.Analysis;
 using Sculpt;
 using Sculpt.Music;
 using Sculpt.Spatial;
+using Sculpt.Tutorial;
 using StereoKit;
 
 // --analyse <folder>: the library's stored analyses, without starting StereoKit.
@@ -13,9 +14,10 @@ if (args is ["--analyse", var folder])
 
 if (!SK.Initialize(new SKSettings { appName = "Sculpt" })) return;
 TextStyles.Load(null);
+AudioOut.Start();
+if (AudioOut.Player.TakeNotice() is { } notice) Log.Warn(notice);
 
 // The song opens on the last autosave, else the intro, its library sounds made as the library makes them, and plays.
-AudioOut.Start();
 var session = new MusicSession(AudioOut.Mixer);
 var autosave = SongFile.ReadAutosave();
 Song song = autosave?.Song ?? SongFile.LoadIntro();
@@ -34,22 +36,39 @@ Sculpted sculpted = settings.AutoResolution ? Pipeline.SculptAuto(analysis, sett
 ObtaRen.Model.Sound sound = Pipeline.PickTexturesByEar(sculpted, settings, samples, rate).Sound;
 var view = new SculptureView();
 var sculptor = new Sculptor();
+var player = new StreamPlayer();
 view.Build(sound);
+player.SetSound(sound);
 
-// The sculpture stands half a metre ahead, below the eyes.
+// The sculpture stands half a metre ahead, below the eyes; the editor's first lesson plays once over it.
 Matrix editor = Matrix.T(0, -0.3f, -0.5f);
+Vec3 focus = editor.Transform(new Vec3(0, SculptureView.Height / 2, 0));
+DemoPlayer? lesson = new(Demo.For("timeline", focus, first: true));
 SK.Run(() =>
 {
     // The song is kept every half minute, and at the end.
     if (Time.Total - savedAt >= 30) { savedAt = Time.Total; SongFile.WriteAutosave(SongFile.Snapshot(session.Song, autosave?.Name)); }
+    lesson?.Update((float)Time.Step, Gaze.AtAny(focus), focus);
+    sculptor.Ghost = lesson?.Hands;
     Hierarchy.Push(editor);
-    if (sculptor.Step(sound, view) is { } edited) { sound = edited; view.Build(sound); }
+    if (sculptor.Step(sound, view) is { } edited) { sound = edited; view.Build(sound); player.SetSound(sound); }
     if (sculptor.LoopStartAt is not null || sculptor.LoopEndAt is not null)
         sound = Pipeline.WithLoop(sound, true, sculptor.LoopStartAt ?? sound.Loop?.StartSec ?? 0, sculptor.LoopEndAt ?? sound.Loop?.EndSec ?? sound.DurationSec);
     if (sculptor.ClearLoopMarkers) sound = Pipeline.WithLoop(sound, false, 0, 0);
-    view.Draw(null, sound.Loop is { } loop ? (loop.StartSec, loop.EndSec) : null);
+    player.Scrub(sculptor.ScrubSec);
+    player.Preview(sculptor.PreviewRange);
+    view.Draw(player.PlayheadSec, sound.Loop is { } loop ? (loop.StartSec, loop.EndSec) : null);
+    if (lesson is not null)
+    {
+        lesson.Draw(Hierarchy.ToLocal(Input.Head.position));
+        Text.Add(lesson.Subtitle, Matrix.T(0, SculptureView.Height + 0.05f, 0), TextStyles.Tip);
+        if (lesson.Now == DemoPlayer.Phase.Done) { lesson.Stop(); sculptor.Ghost = null; lesson = null; }
+    }
     Hierarchy.Pop();
+    player.SetPosition(editor.Transform(Vec3.Zero));
+    AudioOut.Update();
 });
 SongFile.WriteAutosave(SongFile.Snapshot(session.Song, autosave?.Name));
+player.Stop();
 AudioOut.Stop();
 SK.Shutdown();
