@@ -1,5 +1,6 @@
 using ObtaRen.Analysis;
 using Sculpt;
+using Sculpt.Music;
 using Sculpt.Spatial;
 using Sculpt.Tutorial;
 using StereoKit;
@@ -15,6 +16,17 @@ if (!SK.Initialize(new SKSettings { appName = "Sculpt" })) return;
 TextStyles.Load(null);
 AudioOut.Start();
 if (AudioOut.Player.TakeNotice() is { } notice) Log.Warn(notice);
+
+// The song opens on the last autosave, else the intro, its library sounds made as the library makes them, and plays.
+var session = new MusicSession(AudioOut.Mixer);
+var autosave = SongFile.ReadAutosave();
+Song song = autosave?.Song ?? SongFile.LoadIntro();
+if (MidiSong.NeedsSounds(song))
+    MidiSong.FillSounds(song, f => Pipeline.SculptAuto(Pipeline.LoadLibrary(f).analysis, new SculptSettings()).result,
+        f => Pipeline.Library().FirstOrDefault(e => e.File == f)?.Name ?? f);
+session.LoadSong(song);
+session.PlaySong(0);
+double savedAt = 0;
 
 // Sculpt opens on the bundled sample.
 var settings = new SculptSettings();
@@ -34,6 +46,8 @@ Vec3 focus = editor.Transform(new Vec3(0, SculptureView.Height / 2, 0));
 DemoPlayer? lesson = new(Demo.For("timeline", focus, first: true));
 SK.Run(() =>
 {
+    // The song is kept every half minute, and at the end.
+    if (Time.Total - savedAt >= 30) { savedAt = Time.Total; SongFile.WriteAutosave(SongFile.Snapshot(session.Song, autosave?.Name)); }
     lesson?.Update((float)Time.Step, Gaze.AtAny(focus), focus);
     sculptor.Ghost = lesson?.Hands;
     Hierarchy.Push(editor);
@@ -54,6 +68,7 @@ SK.Run(() =>
     player.SetPosition(editor.Transform(Vec3.Zero));
     AudioOut.Update();
 });
+SongFile.WriteAutosave(SongFile.Snapshot(session.Song, autosave?.Name));
 player.Stop();
 AudioOut.Stop();
 SK.Shutdown();
