@@ -1,6 +1,7 @@
 using ObtaRen.Analysis;
 using Sculpt;
 using Sculpt.Music;
+using Sculpt.Room;
 using Sculpt.Spatial;
 using Sculpt.Tutorial;
 using StereoKit;
@@ -27,6 +28,19 @@ if (MidiSong.NeedsSounds(song))
 session.LoadSong(song);
 session.PlaySong(0);
 double savedAt = 0;
+
+// The song's visuals, made as PcVideo makes them, in the room of NoRoom (only a headset scans one).
+IRoomService room = new NoRoom();
+var enhance = new Enhance();
+var motes = new NoteMotes();
+var lines = new LineVis(Tuning.Emitters.DefaultPool) { Motes = motes };
+lines.Lines.FillBudget = LineVis.FillBudget;
+var places = new EmitterPlaces();
+var stages = new RoomStages();
+var mist = new Mist();
+Func<int, Vec3> sourceOf = i => VisualPlaces.EmitterSource(session.Song.Tracks[i].PlaceNow);
+lines.SurfaceOf = i => places.TryGet(i, Time.Total, out var s) ? s : EmitterSurface.Virtual(sourceOf(i), lines.Viewer, lines.FloorY);
+lines.ClearAlong = places.ClearAlong;
 
 // Sculpt opens on the bundled sample.
 var settings = new SculptSettings();
@@ -66,6 +80,15 @@ SK.Run(() =>
     }
     Hierarchy.Pop();
     player.SetPosition(editor.Transform(Vec3.Zero));
+    // The room into the stages, the emitters placed, the notes heard as lines and motes, Enhance's marks, the mist while no room is known.
+    motes.Head = lines.Viewer = Input.Head.position;
+    stages.Update(room.Planes, room.Volumes, room.Map, Matrix.Identity, lines.Viewer, focus, Time.Total);
+    places.Update(stages, room.Planes, room.Volumes, lines.Viewer, !stages.KnowsRoom, lines.FloorY, session.Song.Tracks.Count, sourceOf, Time.Total, lines.Lines);
+    lines.Update(session, AudioOut.Player.HeardBeat, AudioOut.Mixer.Playing, sourceOf, enhance);
+    lines.Draw();
+    enhance.Update(session, AudioOut.Player.HeardBeat, AudioOut.Mixer.Playing, sourceOf);
+    enhance.Draw();
+    if (!stages.KnowsRoom) mist.Draw(Time.Total);
     AudioOut.Update();
 });
 SongFile.WriteAutosave(SongFile.Snapshot(session.Song, autosave?.Name));

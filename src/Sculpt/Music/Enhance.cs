@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using StereoKit;
 using ObtaRen.Model;
-using ObtaRen.Plugins;
 using Sound = ObtaRen.Model.Sound;
 
 namespace Sculpt.Music;
@@ -88,6 +87,8 @@ public sealed class Enhance
     Vec3[] thinPts = new Vec3[228];
     Color32[] thinCols = new Color32[228];
     double lastHeard = double.NaN;
+    /// <summary>The song's beats per bar as of the last update, which VisOf measures a track's length by.</summary>
+    int beatsPerBar = 4;
 
     public Func<double> Now = () => Time.Total;
     public Func<double> Step = () => Time.Step;
@@ -509,6 +510,7 @@ public sealed class Enhance
         if (!advancing) return fired;
 
         var list = s.Song.Tracks;
+        beatsPerBar = s.Song.BeatsPerBar;
         for (int k = 0; k < list.Count; k++)
         {
             Track t = list[k];
@@ -583,7 +585,7 @@ public sealed class Enhance
         if (count != vis.Key.Item1 || sum != vis.Key.Item2 || bars != vis.Key.Item3 || !ReferenceEquals(sound, vis.Key.Item4))
         {
             vis.Key = (count, sum, bars, sound);
-            vis.Arr = Analyse(t.Notes, bars, p, bpm);
+            vis.Arr = Analyse(t.Notes, t.LengthBeats(beatsPerBar), p, bpm);
             vis.Variant = VariantOf(t.Id, p);
         }
         vis.P = p;

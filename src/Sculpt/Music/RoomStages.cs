@@ -1,6 +1,6 @@
 using StereoKit;
 using Sculpt.Room;
-using static Enhance;
+using static Sculpt.Music.Enhance;
 
 namespace Sculpt.Music;
 

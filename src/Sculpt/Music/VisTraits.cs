@@ -120,7 +120,7 @@ public readonly record struct VisTraits(
 		}
 
 		// A missing Hold counts as no hold.
-		bool loops = sound is not null && (sound.Loop is not null || sound.Hold.GetValueOrDefault() != HoldBoundary.None);
+		bool loops = sound is not null && (sound.Loop is not null || sound.Hold.GetValueOrDefault() != HoldMode.Off);
 		int root = sound?.RootMidi ?? 60;   // 60 ≈ C4; sane default with no sound
 
 		float dur = (float)p.DurationSec;
