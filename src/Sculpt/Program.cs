@@ -82,11 +82,13 @@ SK.Run(() =>
     player.SetPosition(editor.Transform(Vec3.Zero));
     // The room into the stages, the emitters placed, the notes heard as lines and motes, Enhance's marks, the mist while no room is known.
     motes.Head = lines.Viewer = Input.Head.position;
+    double heard = AudioOut.Player.HeardBeat;
+    if (heard >= 0) session.SelectSection(session.Song.ChainAt(heard)); // the section the listener hears
     stages.Update(room.Planes, room.Volumes, room.Map, Matrix.Identity, lines.Viewer, focus, Time.Total);
     places.Update(stages, room.Planes, room.Volumes, lines.Viewer, !stages.KnowsRoom, lines.FloorY, session.Song.Tracks.Count, sourceOf, Time.Total, lines.Lines);
-    lines.Update(session, AudioOut.Player.HeardBeat, AudioOut.Mixer.Playing, sourceOf, enhance);
+    lines.Update(session, heard, AudioOut.Mixer.Playing, sourceOf, enhance);
     lines.Draw();
-    enhance.Update(session, AudioOut.Player.HeardBeat, AudioOut.Mixer.Playing, sourceOf);
+    enhance.Update(session, heard, AudioOut.Mixer.Playing, sourceOf);
     enhance.Draw();
     if (!stages.KnowsRoom) mist.Draw(Time.Total);
     AudioOut.Update();
