@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using StereoKit;
 using Sculpt;
-using Sculpt.Creator;
 using Sculpt.Music;
 using Sculpt.Room;
 using Sculpt.Video;
@@ -120,7 +119,7 @@ public static class PcVideo {
 				// from one frame to the next.
 				mist.Soft.Discard();
 
-				logo.Draw(placement, now, 1f, beat < songBeats ? beat : double.NaN, song.BeatsPerBar);
+				logo.Draw(placement, now, 1f, beat < songBeats ? beat : double.NaN, song.BeatsPerBar, submit: false);
 				canvas.Add(logo.Soft, LogoIntensity, LogoLineScale);
 				logo.Soft.Discard();
 
@@ -166,7 +165,7 @@ public static class PcVideo {
 	/// LogoWidthDeg wide, and set out in front of the camera at LogoDistance.
 	/// </summary>
 	public static Matrix LogoPlacement(CoilLogo logo, out float halfHeight) {
-		var (min, max) = logo.Extent(soft: true); // the softened paths, which are what get seen
+		var (min, max) = logo.Extent(withRings: true); // everything drawn, rings included, is what gets seen
 		// The width of 16·tan(half angle) is set so that the logo spans LogoWidthDeg. The 16 is
 		// double LogoDistance only while that stays at 8.
 		float scale = 16 * MathF.Tan(LogoWidthDeg / 2 * MathF.PI / 180) / Math.Max(0.001f, max.x - min.x);
