@@ -128,7 +128,7 @@ public static class PcVideo {
 				if (n % 15 == 0) {
 					// No time estimate is given during the first second of frames, since early
 					// timings are not yet steady.
-					double eta = n > Fps ? sw.Elapsed.TotalSeconds / n * (frames - n) : double.NaN;
+					double eta = n > fps ? sw.Elapsed.TotalSeconds / n * (frames - n) : double.NaN;
 					progress?.Invoke(0.17 + 0.73 * n / frames,
 									 $"Frame {n + 1} of {frames}"
 									   + (double.IsNaN(eta) ? "" : ", about " + Minutes(eta) + " to go"));
