@@ -20,7 +20,7 @@ public sealed class StreamPlayer
     /// <summary>
     /// −0.5 dB as a linear factor, about 0.944.
     /// </summary>
-    static readonly double Ceiling = Math.Pow(10, -0.05);
+    internal static readonly double Ceiling = Math.Pow(10, -0.05);
     public static readonly float BedGain = Ambisonics.DistanceGain(0.5f) * 0.8f;
     /// <summary>When set, the sound's loop region is ignored and the hold mode decides how playback continues.</summary>
     public volatile bool IgnoreLoop = false;
@@ -330,7 +330,7 @@ public sealed class StreamPlayer
     }
 
     /// <summary>Peak level estimate from the loudest point or hit, floored at −60 dB.</summary>
-    static double EstimatePeak(Sound s)
+    internal static double EstimatePeak(Sound s)
     {
         double db = -60;
         foreach (var l in s.Layers) foreach (var p in l.Points) db = Math.Max(db, p.LoudnessDb);

@@ -62,7 +62,7 @@ public sealed class SoundBank
         // A live bounce plays back from the bounce end to the attack's end and forward again; the
         // turning samples are played once, so a round trip is two spans less one sample each.
         cycle = Math.Max(0, 2 * (BounceEndSamples - AttackSamples - 1));
-        Gain = (float)(Ceiling / EstimatePeak(this.sound));
+        Gain = (float)(StreamPlayer.Ceiling / StreamPlayer.EstimatePeak(this.sound));
     }
 
     private static int Samples(double sec) => (int)Math.Round(sec * Rate);
@@ -104,20 +104,6 @@ public sealed class SoundBank
 
     /// <summary>The sound's level brought to just under full scale, as the editor's player does.</summary>
     public float Gain { get; }
-
-    /// <summary>
-    /// −1 dB as a linear factor, the editor player's ceiling.
-    /// </summary>
-    private static readonly double Ceiling = Math.Pow(10, -0.05);
-
-    /// <summary>Peak level estimate from the loudest point or hit, floored at −60 dB (as the editor's player estimates it).</summary>
-    private static double EstimatePeak(Sound s)
-    {
-        double db = -60;
-        foreach (var l in s.Layers) foreach (var p in l.Points) db = Math.Max(db, p.LoudnessDb);
-        foreach (var h in s.Hits) db = Math.Max(db, h.LoudnessDb);
-        return Math.Max(Math.Pow(10, db / 20), 1e-3);
-    }
 
     // ── Rendered bodies ─────────────────────────────────────────────────────────────────
 
