@@ -31,6 +31,7 @@ double savedAt = 0;
 
 // The song's visuals, made as PcVideo makes them, in the room of NoRoom (only a headset scans one).
 IRoomService room = new NoRoom();
+room.Start();
 var enhance = new Enhance();
 var motes = new NoteMotes();
 var lines = new LineVis(Tuning.Emitters.DefaultPool) { Motes = motes };
@@ -52,12 +53,19 @@ var view = new SculptureView();
 var sculptor = new Sculptor();
 var player = new StreamPlayer();
 view.Build(sound);
-player.SetSound(sound);
+void Open(ObtaRen.Model.Sound s) { sound = s; view.Build(s); player.SetSound(s); }
 
-// The sculpture stands half a metre ahead, below the eyes; the editor's first lesson plays once over it.
+// The sculpture stands half a metre ahead, below the eyes, and plays there; the editor's first lesson plays
+// once over it, its guide hands on the sculpture's time axis.
 Matrix editor = Matrix.T(0, -0.3f, -0.5f);
 Vec3 focus = editor.Transform(new Vec3(0, SculptureView.Height / 2, 0));
-DemoPlayer? lesson = new(Demo.For("timeline", focus, first: true));
+player.Play(sound, editor.Transform(Vec3.Zero));
+var demo = Demo.For("timeline", focus, first: true, f => new Vec3(view.TimeToX(f * sound.DurationSec), SculptureView.Height / 2, 0));
+// The lesson is shown with its own library sound; at "your turn" the user's sound is put back.
+var own = sound;
+demo.Steps[^1].Events.Add((0, () => Open(own)));
+Open(Pipeline.SculptAuto(Pipeline.LoadLibrary(TutorialConfig.DemoSoundOf("timeline")).analysis, new SculptSettings()).result.Sound);
+DemoPlayer? lesson = new(demo);
 SK.Run(() =>
 {
     // The song is kept every half minute, and at the end.
@@ -65,10 +73,10 @@ SK.Run(() =>
     lesson?.Update((float)Time.Step, Gaze.AtAny(focus), focus);
     sculptor.Ghost = lesson?.Hands;
     Hierarchy.Push(editor);
-    if (sculptor.Step(sound, view) is { } edited) { sound = edited; view.Build(sound); player.SetSound(sound); }
+    if (sculptor.Step(sound, view) is { } edited) Open(edited);
     if (sculptor.LoopStartAt is not null || sculptor.LoopEndAt is not null)
-        sound = Pipeline.WithLoop(sound, true, sculptor.LoopStartAt ?? sound.Loop?.StartSec ?? 0, sculptor.LoopEndAt ?? sound.Loop?.EndSec ?? sound.DurationSec);
-    if (sculptor.ClearLoopMarkers) sound = Pipeline.WithLoop(sound, false, 0, 0);
+        player.SetSound(sound = Pipeline.WithLoop(sound, true, sculptor.LoopStartAt ?? sound.Loop?.StartSec ?? 0, sculptor.LoopEndAt ?? sound.Loop?.EndSec ?? sound.DurationSec));
+    if (sculptor.ClearLoopMarkers) player.SetSound(sound = Pipeline.WithLoop(sound, false, 0, 0));
     player.Scrub(sculptor.ScrubSec);
     player.Preview(sculptor.PreviewRange);
     view.Draw(player.PlayheadSec, sound.Loop is { } loop ? (loop.StartSec, loop.EndSec) : null);
@@ -81,6 +89,7 @@ SK.Run(() =>
     Hierarchy.Pop();
     player.SetPosition(editor.Transform(Vec3.Zero));
     // The room into the stages, the emitters placed, the notes heard as lines and motes, Enhance's marks, the mist while no room is known.
+    room.Update();
     motes.Head = lines.Viewer = Input.Head.position;
     double heard = AudioOut.Player.HeardBeat;
     if (heard >= 0) session.SelectSection(session.Song.ChainAt(heard)); // the section the listener hears

@@ -35,7 +35,7 @@ public static class SK
         SK.settings = settings;
         quitting = false;
         Time.Reset();
-        clock.Restart();
+        clock.Reset();
         due = FrameSeconds;
         Console.CancelKeyPress -= OnCancelKey;
         Console.CancelKeyPress += OnCancelKey;
@@ -95,7 +95,7 @@ public static class SK
 
 public static class Time
 {
-    /// <summary>Seconds from Initialize to the start of this frame.</summary>
+    /// <summary>Seconds from the first frame to the start of this frame.</summary>
     public static double Total { get; private set; }
     /// <summary>Seconds since the previous frame.</summary>
     public static double Step { get; private set; }

@@ -47,4 +47,23 @@ public sealed class SongSessionTests
         Assert.True(mixer.Ended && !mixer.Playing);
         Assert.Equal(song.TotalBeats, mixer.Beat);
     }
+
+    [Fact]
+    public void PlayingASongRendersItsFirstBeatsNotesBeforeTheLiveCapCanSkipAny()
+    {
+        var song = Song.Default(SongTests.Hum(60), "A");
+        song.Channels[0].Mute = true;
+        song.Chain[0].Tracks[1].Notes.AddRange([.. new[] { 48, 52, 55, 60, 64 }.Select(m => new Note { Beat = 0, Midi = m })]);
+        var mixer = new MusicMixer();
+        var session = new MusicSession(mixer);
+        session.LoadSong(song);
+        var heard = new List<VoiceSource>();
+        mixer.OnNote = (_, _, source) => heard.Add(source);
+        mixer.ResetForRender();
+
+        session.PlaySong(0);
+        mixer.Render(new float[256], new float[256], 256);
+
+        Assert.Equal(Enumerable.Repeat(VoiceSource.Pcm, 5), heard);
+    }
 }

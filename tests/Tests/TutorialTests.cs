@@ -23,24 +23,37 @@ public class TutorialTests
     }
 
     [Fact]
-    public void WhileALessonPlaysTheSculptorFollowsItsGhostHands()
+    public void TheLessonsGhostHandsMakeTheSculptorScrubPreviewMarkThenStretchAndSqueeze()
     {
         var sound = new Sound
         {
             RootMidi = 57, DurationSec = 1,
-            Layers = [new Layer { Points = [new Point { Time = 0, LoudnessDb = -12 }, new Point { Time = 1, LoudnessDb = -12 }] }],
+            Layers = [new Layer { Points = [.. Enumerable.Range(0, 11).Select(i => new Point { Time = i / 10.0, LoudnessDb = -12 })] }],
         };
         var view = new SculptureView();
         view.Build(sound);
-        var demo = Demo.For("timeline", Vec3.Zero);
-        demo.Steps[0].Right.Add(new HandKey(0, new Vec3(view.TimeToX(0.5), 0.1f, 0), HandShape.Pinched, Pinch: true));
-        var player = new DemoPlayer(demo);
+        var player = new DemoPlayer(Demo.For("timeline", Vec3.Zero, coil: f => new Vec3(view.TimeToX(f * sound.DurationSec), SculptureView.Height / 2, 0)));
         var sculptor = new Sculptor();
+        double? start = null, end = null;
+        double stretched = 0;
+        bool scrubbed = false, previewed = false;
 
-        player.Update(0.05f, true, Vec3.Zero);
-        sculptor.Ghost = player.Hands;
-        sculptor.Step(sound, view);
+        while (player.Now != DemoPlayer.Phase.Done)
+        {
+            player.Update(1 / 60f, true, Vec3.Zero);
+            sculptor.Ghost = player.Hands;
+            if (sculptor.Step(sound, view) is { } edited) { sound = edited; view.Build(sound); }
+            (start, end) = (sculptor.LoopStartAt ?? start, sculptor.LoopEndAt ?? end);
+            scrubbed |= sculptor.ScrubSec is not null;
+            previewed |= sculptor.PreviewRange is not null;
+            if (player.CurrentStep!.Line == "timeline_06_stretch") stretched = Math.Max(stretched, sound.DurationSec);
+        }
 
-        Assert.Equal(0.5, sculptor.LoopEndAt!.Value, 2);
+        Assert.All(player.Demo.Steps.SkipLast(1), s => Assert.NotEmpty(s.Right));
+        Assert.True(scrubbed && previewed);
+        Assert.Equal(0.25, start!.Value, 2);
+        Assert.Equal(0.75, end!.Value, 2);
+        Assert.InRange(stretched, 1.14, 1.18);           // 40%-60% pulled to 1.8 times its gap
+        Assert.InRange(sound.DurationSec, 0.88, 0.92);   // then pushed to half of it
     }
 }

@@ -60,15 +60,24 @@ public sealed class MusicSession
     }
 
     /// <summary>Plays the whole chain once, from the start of entry <paramref name="from"/>, as
-    /// the song is now: its notes, levels, places, mutes and solos.</summary>
+    /// the song is now: its notes, levels, places, mutes and solos. The notes of its first beat
+    /// are rendered first; the rest are prepared while it plays.</summary>
     public void PlaySong(int from)
     {
         SongMode = true;
         Flow = false;
         Revision++;
         var state = State();
+        // The opening beat's notes are made before the mixer starts, so its live cap skips none of them.
+        double start = Song.ChainStart(from);
+        var opening = new List<Note>();
+        foreach (var t in Song.AllTracks)
+        {
+            NotesStarting(t, start, start + 1, opening);
+            if (BankOf(t) is { } bank) foreach (var n in opening) if (!bank.HasPcm(n.Midi)) bank.StorePcm(n.Midi, bank.RenderPitch(n.Midi));
+        }
         mixer.Publish(state);
-        mixer.JumpAndPlay(Song.ChainStart(from));
+        mixer.JumpAndPlay(start);
         Prepare(state);
     }
 

@@ -49,15 +49,68 @@ public sealed class Demo
 
 	/// <summary>
 	/// A training's lesson: a step per TutorialConfig step, speaking that step's line; the first lesson a user
-	/// sees ends with "your turn". The steps' hand key frames are missing art, so their hands are left empty.
+	/// sees ends with "your turn". The guide hands do what each step's hands text says on the coil, whose point a
+	/// fraction of the way along <paramref name="coil"/> gives; without it they are left empty.
 	/// </summary>
-	public static Demo For(string training, Vec3 focus, bool first = false)
+	public static Demo For(string training, Vec3 focus, bool first = false, Func<float, Vec3>? coil = null)
 	{
 		var steps = TutorialConfig.Steps.Where(s => s.Training == training).ToList();
 		var demo = new Demo { Id = training, Title = TutorialConfig.TitleOf(steps[0].Id), Focus = focus };
 		demo.Steps.AddRange(steps.Select(s => new DemoStep(s.Id, 0)));
+		if (coil is not null) foreach (var s in demo.Steps) Guide(s, coil);
 		if (first) demo.Steps.Add(new DemoStep("common_your_turn", 3.2f));
 		return demo;
+	}
+
+	/// <summary>
+	/// The guide hands of a timeline step, as its hands text says, and a length that covers them. A button
+	/// the editor doesn't hold is pointed at but not pressed.
+	/// </summary>
+	static void Guide(DemoStep step, Func<float, Vec3> coil)
+	{
+		// A key a fraction f of the way along the coil, offset by (x, y, z).
+		HandKey K(float t, float f, float x, float y, float z, HandShape shape, bool pinch = false, float show = 1) =>
+			new(t, new Vec3(x, y, z), shape, pinch, show, Target: () => coil(f));
+		// Below on the hand's own side, unseen; pointing from in front; about to pinch.
+		HandKey Away(float t, float f, bool right) => K(t, f, right ? 0.15f : -0.15f, -0.3f, 0.2f, HandShape.Relaxed, show: 0);
+		HandKey Near(float t, float f) => K(t, f, 0, 0.03f, 0.08f, HandShape.Ready);
+		HandKey Pinch(float t, float f, float x = 0) => K(t, f, x, 0, 0, HandShape.Pinched, pinch: true);
+		HandKey Touch(float t, float f) => K(t, f, 0, 0, 0, HandShape.Point);
+		var (r, l) = (step.Right, step.Left);
+		switch (step.Line)
+		{
+			case "timeline_01_intro":
+				r.AddRange([Away(0, 0.15f, true), K(1, 0.15f, 0, 0.02f, 0.25f, HandShape.Point)]);
+				break;
+			case "timeline_02_point":
+				r.AddRange([Touch(0.4f, 0.15f), Touch(2.9f, 0.85f), K(3.4f, 0.85f, 0, 0.05f, 0.15f, HandShape.Point)]);
+				break;
+			case "timeline_03_two_fingers":
+				l.AddRange([Away(0, 0.3f, false), Touch(0.6f, 0.3f), Touch(2.4f, 0.3f), K(2.8f, 0.3f, -0.05f, 0.05f, 0.15f, HandShape.Relaxed)]);
+				r.AddRange([Touch(0.6f, 0.65f), Touch(2.4f, 0.65f), K(2.8f, 0.65f, 0.05f, 0.05f, 0.15f, HandShape.Relaxed)]);
+				break;
+			case "timeline_04_set_markers":
+				l.AddRange([Near(0.2f, 0.25f), Pinch(0.5f, 0.25f), Pinch(1, 0.25f), Near(1.2f, 0.25f)]);
+				r.AddRange([Near(1.2f, 0.75f), Pinch(1.5f, 0.75f), Pinch(2, 0.75f), Near(2.2f, 0.75f)]);
+				break;
+			case "timeline_05_delete_crop":
+				// Delete and Crop sit below the coil; the crop's tap is left out.
+				l.Add(Away(0.6f, 0.25f, false));
+				r.AddRange([K(0.6f, 0.4f, 0, -0.12f, 0.1f, HandShape.Point), K(1.2f, 0.4f, 0, -0.12f, 0.1f, HandShape.Point),
+					K(1.8f, 0.6f, 0, -0.12f, 0.1f, HandShape.Point), K(2.2f, 0.6f, 0, -0.12f, 0.1f, HandShape.Point), Away(2.8f, 0.6f, true)]);
+				break;
+			case "timeline_06_stretch":
+				// Pulled from a gap of a fifth of the coil to 1.8 times it, and held.
+				l.AddRange([Near(0.5f, 0.4f), Pinch(0.8f, 0.4f), Pinch(1.8f, 0.4f, -0.048f), Pinch(2.8f, 0.4f, -0.048f)]);
+				r.AddRange([Near(0.5f, 0.6f), Pinch(0.8f, 0.6f), Pinch(1.8f, 0.6f, 0.048f), Pinch(2.8f, 0.6f, 0.048f)]);
+				break;
+			case "timeline_07_squeeze":
+				// Pushed to half the first gap, held, let go.
+				l.AddRange([Pinch(1.2f, 0.4f, 0.03f), Pinch(1.8f, 0.4f, 0.03f), Near(2, 0.45f), Away(2.6f, 0.45f, false)]);
+				r.AddRange([Pinch(1.2f, 0.6f, -0.03f), Pinch(1.8f, 0.6f, -0.03f), Near(2, 0.55f), Away(2.6f, 0.55f, true)]);
+				break;
+		}
+		step.Length = r.Concat(l).Select(k => k.T).DefaultIfEmpty(step.Length).Max();
 	}
 }
 
