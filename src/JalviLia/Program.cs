@@ -66,6 +66,7 @@ JobState Render(string json, string name)
     {
         try
         {
+            Pipeline.FillLibrarySounds(song);
             Directory.CreateDirectory(renders);
             using var encoder = Encoders.Create(ffmpeg);
             var done = PcVideo.Render(SongExport.Copy(song), file, new SongExport.Options(), name, encoder,

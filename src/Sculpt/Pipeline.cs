@@ -100,6 +100,11 @@ public static class Pipeline
         return (source, rate, frozen ?? Analyzer.Analyze(prepared), frozen is not null);
     }
 
+    /// <summary>The library sounds a song names (<see cref="Music.MidiSong.NeedsSounds"/>), each made as the library makes it; how many.</summary>
+    public static int FillLibrarySounds(Music.Song song) =>
+        Music.MidiSong.FillSounds(song, f => SculptAuto(LoadLibrary(f).analysis, new SculptSettings()).result,
+            f => Library().FirstOrDefault(e => e.File == f)?.Name ?? f);
+
     /// <summary>
     /// <c>--analyse &lt;folder&gt;</c>: for every WAV in the folder, writes its analysis file (<c>.ana</c>),
     /// and — unless it already has an authored one — a sound file (<c>.json</c>) from the same analysis.

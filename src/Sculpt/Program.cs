@@ -22,9 +22,7 @@ if (AudioOut.Player.TakeNotice() is { } notice) Log.Warn(notice);
 var session = new MusicSession(AudioOut.Mixer);
 var autosave = SongFile.ReadAutosave();
 Song song = autosave?.Song ?? SongFile.LoadIntro();
-if (MidiSong.NeedsSounds(song))
-    MidiSong.FillSounds(song, f => Pipeline.SculptAuto(Pipeline.LoadLibrary(f).analysis, new SculptSettings()).result,
-        f => Pipeline.Library().FirstOrDefault(e => e.File == f)?.Name ?? f);
+Pipeline.FillLibrarySounds(song);
 session.LoadSong(song);
 session.PlaySong(0);
 double savedAt = 0;

@@ -80,8 +80,7 @@ public sealed class SongMidiTests
         song.Align();
 
         // Loaded as the app loads them at its start.
-        int filled = MidiSong.FillSounds(song, f => Pipeline.SculptAuto(Pipeline.LoadLibrary(f).analysis, new SculptSettings()).result,
-            f => Pipeline.Library().FirstOrDefault(e => e.File == f)?.Name ?? f);
+        int filled = Pipeline.FillLibrarySounds(song);
 
         Assert.Equal(4, filled);
         Assert.False(MidiSong.NeedsSounds(song));
