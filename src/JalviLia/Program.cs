@@ -6,9 +6,10 @@ using Sculpt;
 using Sculpt.Music;
 using static Sculpt.Share.ShareProtocol;
 
-// Settings: --listen <prefix> (every interface by default), --ffmpeg <path to ffmpeg>.
+// Settings: --listen <prefix> (every interface by default), --ffmpeg <path to ffmpeg> (without it Media Foundation on Windows, else ffmpeg).
 string Setting(string name, string fallback) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault() ?? fallback;
-string listen = Setting("--listen", $"http://+:{HttpPort}/"), ffmpeg = Setting("--ffmpeg", "ffmpeg");
+string listen = Setting("--listen", $"http://+:{HttpPort}/");
+string? ffmpeg = OperatingSystem.IsWindows() && !args.Contains("--ffmpeg") ? null : Setting("--ffmpeg", "ffmpeg");
 string renders = Path.Combine(PlatformPaths.UserFolder(), FolderName(Kind.Renders));
 
 var pairing = new Pairing(Path.Combine(PlatformPaths.UserFolder(), "pairing.json"));
