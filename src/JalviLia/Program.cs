@@ -1,16 +1,22 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using JalviLia;
 using Sculpt;
 using Sculpt.Music;
+using Sculpt.Share;
+using Sculpt.Video;
 using static Sculpt.Share.ShareProtocol;
 
 // Settings: --listen <prefix> (every interface by default), --ffmpeg <path to ffmpeg> (without it Media Foundation on Windows, else ffmpeg).
 string Setting(string name, string fallback) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault() ?? fallback;
 string listen = Setting("--listen", $"http://+:{HttpPort}/");
 string? ffmpeg = OperatingSystem.IsWindows() && !args.Contains("--ffmpeg") ? null : Setting("--ffmpeg", "ffmpeg");
-string renders = Path.Combine(PlatformPaths.UserFolder(), FolderName(Kind.Renders));
+string renders = Folder(Kind.Renders);
+// The shared folders, one a kind under the user folder.
+string Folder(Kind k) => Path.Combine(PlatformPaths.UserFolder(), FolderName(k));
+foreach (var k in Enum.GetValues<Kind>()) Directory.CreateDirectory(Folder(k));
 
 var pairing = new Pairing(Path.Combine(PlatformPaths.UserFolder(), "pairing.json"));
 pairing.Said += Console.WriteLine;
@@ -21,6 +27,20 @@ var http = new HttpListener();
 http.Prefixes.Add(listen);
 http.Start();
 Console.WriteLine($"Listening on {listen}");
+
+// The beacon: this PC announced on the LAN every few seconds while it runs (+ and * are the listener's wildcards, which Uri can't read).
+byte[] beacon = Encoding.UTF8.GetBytes(ToJson(new Beacon(App, ShareProtocol.Version, pairing.Id, Environment.MachineName, new Uri(listen.Replace('+', 'h').Replace('*', 'h')).Port)));
+_ = Task.Run(async () =>
+{
+    using var udp = new UdpClient { EnableBroadcast = true };
+    while (true)
+    {
+        try { await udp.SendAsync(beacon, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort)); }
+        catch (SocketException) { }   // no network just now
+        await Task.Delay(3000);
+    }
+});
+
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; http.Stop(); };
 AppDomain.CurrentDomain.ProcessExit += (_, _) => http.Stop();
 while (http.IsListening)
@@ -31,31 +51,71 @@ while (http.IsListening)
     _ = Task.Run(() => Serve(c));
 }
 
-// POST /pair takes a PairRequest; every other call needs a paired headset's token: POST /render?name=…
-// takes a song's JSON and starts a render job, GET /jobs/<id> says how it is going.
+// GET /hello says who this is and POST /pair takes a PairRequest; every other call needs a paired headset's token:
+// POST /render?name=… takes a song's JSON and starts a render job, GET /jobs/<id> says how it is going,
+// POST /midi?name=… makes a MIDI file into a song, /files/<kind>/<path> lists, gives and takes the shared folders' files.
 void Serve(HttpListenerContext c)
 {
-    (int status, string reply) answer;
+    (int status, object reply) answer;
     try { answer = Answer(c.Request); }
     catch (Exception e) { answer = (400, ToJson(new Problem(e.Message))); }
-    byte[] body = Encoding.UTF8.GetBytes(answer.reply);
+    // A file goes as it is, anything else as JSON.
+    using Stream body = answer.reply is FileInfo file ? file.OpenRead() : new MemoryStream(Encoding.UTF8.GetBytes((string)answer.reply));
     c.Response.StatusCode = answer.status;
-    c.Response.ContentType = "application/json";
-    c.Response.OutputStream.Write(body);
+    c.Response.ContentType = answer.reply is FileInfo ? "application/octet-stream" : "application/json";
+    c.Response.ContentLength64 = body.Length;
+    body.CopyTo(c.Response.OutputStream);
     c.Response.Close();
 }
 
-(int, string) Answer(HttpListenerRequest q)
+(int, object) Answer(HttpListenerRequest q)
 {
-    string body = new StreamReader(q.InputStream).ReadToEnd(), path = q.Url!.AbsolutePath;
+    string path = Uri.UnescapeDataString(q.Url!.AbsolutePath);
+    string Body() => new StreamReader(q.InputStream).ReadToEnd();
+    if (q.HttpMethod == "GET" && path == "/hello") return (200, ToJson(new Hello(App, ShareProtocol.Version, pairing.Id, Environment.MachineName)));
     if (q.HttpMethod == "POST" && path == "/pair")
-        return FromJson<PairRequest>(body) is { } p && pairing.TryPair(p.Code, p.Device) is { } token
+        return FromJson<PairRequest>(Body()) is { } p && pairing.TryPair(p.Code, p.Device) is { } token
             ? (200, ToJson(new PairReply(token, pairing.Id, Environment.MachineName)))
             : (403, ToJson(new Problem("That isn't this PC's pairing code.")));
     if (!pairing.Allowed(q.Headers[TokenHeader] ?? "")) return (401, ToJson(new Problem("Pair with this PC first.")));
-    if (q.HttpMethod == "POST" && path == "/render") return (202, ToJson(Render(body, q.QueryString["name"] ?? "song")));
+    if (q.HttpMethod == "POST" && path == "/render") return (202, ToJson(Render(Body(), q.QueryString["name"] ?? "song")));
     if (q.HttpMethod == "GET" && path.StartsWith("/jobs/") && jobs.TryGetValue(path["/jobs/".Length..], out var job)) return (200, ToJson(job));
+    if (q.HttpMethod == "POST" && path == "/midi")
+    {
+        string name = q.QueryString["name"] ?? "song";
+        using var midi = new MemoryStream();
+        q.InputStream.CopyTo(midi);
+        var made = MidiSong.Build([(name + ".mid", midi.ToArray())], name);
+        return (200, ToJson(new MidiSongReply(name, made.Json, made.Summary)));
+    }
+    if (path.Split('/', 4) is ["", "files", var kind, ..] at && TryKind(kind, out var k)) return Files(q, k, SafeRelative(at.ElementAtOrDefault(3)));
     return (404, ToJson(new Problem("No such call.")));
+}
+
+// A shared folder's path: GET lists a folder or gives a file, POST ?name=<file> saves the body into the folder.
+(int, object) Files(HttpListenerRequest q, Kind kind, string? relative)
+{
+    if (relative is null) return (400, ToJson(new Problem("That path leaves its folder.")));
+    string full = Path.Combine(Folder(kind), relative);
+    if (q.HttpMethod == "GET" && Directory.Exists(full))
+        return (200, ToJson(new Listing(FolderName(kind), relative, new DirectoryInfo(full).EnumerateFileSystemInfos()
+            .Where(f => f is DirectoryInfo || Allowed(kind, f.Name))
+            .Select(f => new Entry(f.Name, f is DirectoryInfo, (f as FileInfo)?.Length ?? 0, Seconds(f), f.LastWriteTimeUtc)).ToList())));
+    if (q.HttpMethod == "GET" && File.Exists(full) && Allowed(kind, full)) return (200, new FileInfo(full));
+    if (q.HttpMethod != "POST") return (404, ToJson(new Problem("No such file or folder.")));
+    string file = SafeFileName(q.QueryString["name"] ?? "");
+    if (!Allowed(kind, file)) return (400, ToJson(new Problem($"{FolderName(kind)} takes only {string.Join(", ", Extensions(kind))} files.")));
+    if (q.ContentLength64 > MaxFileBytes) return (413, ToJson(new Problem("That file is too big.")));
+    Directory.CreateDirectory(full);
+    using (var to = File.Create(Path.Combine(full, file))) q.InputStream.CopyTo(to);
+    return (200, ToJson(new Saved(file)));
+}
+
+// A WAV's length in seconds, else (or one that can't be read) 0.
+double Seconds(FileSystemInfo f)
+{
+    try { return f is FileInfo && f.Extension.Equals(".wav", StringComparison.OrdinalIgnoreCase) && Mov360.ReadWav(f.FullName) is var w ? (double)w.Frames / w.Rate : 0; }
+    catch (Exception) { return 0; }
 }
 
 JobState Render(string json, string name)
