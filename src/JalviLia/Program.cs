@@ -26,7 +26,7 @@ var jobs = new ConcurrentDictionary<string, JobState>();
 var http = new HttpListener();
 http.Prefixes.Add(listen);
 http.Start();
-Console.WriteLine($"Listening on {listen}");
+Console.WriteLine($"Listening on {listen}; type code, forget or headsets");
 
 // The beacon: this PC announced on the LAN every few seconds while it runs (+ and * are the listener's wildcards, which Uri can't read).
 byte[] beacon = Encoding.UTF8.GetBytes(ToJson(new Beacon(App, ShareProtocol.Version, pairing.Id, Environment.MachineName, new Uri(listen.Replace('+', 'h').Replace('*', 'h')).Port)));
@@ -38,6 +38,23 @@ _ = Task.Run(async () =>
         try { await udp.SendAsync(beacon, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort)); }
         catch (SocketException) { }   // no network just now
         await Task.Delay(3000);
+    }
+});
+
+// Typed commands: a new pairing code, forget every headset, list the paired ones.
+_ = Task.Run(() =>
+{
+    for (string? line; (line = Console.ReadLine()) is not null;)
+    {
+        string command = line.Trim().ToLowerInvariant();
+        if (command == "code") pairing.NewCode();
+        Console.WriteLine(command switch
+        {
+            "code" => $"Pair a headset with the code {pairing.Code}",
+            "forget" => $"Forgot {pairing.ForgetAll()} paired headset(s).",
+            "headsets" => string.Join(Environment.NewLine, pairing.Headsets.Select(h => $"{h.Device}, paired {h.Paired.ToLocalTime():g}").DefaultIfEmpty("No headset is paired.")),
+            _ => "Type code (a new pairing code), forget (forget every paired headset) or headsets (list them).",
+        });
     }
 });
 
