@@ -36,7 +36,7 @@ public sealed class SongMidiTests
     /// <summary>Format 1 at 480 ticks a quarter: a tempo track (100 BPM, B minor, 4/4, a marker) and a band of
     /// twelve bars - a kick on each bar and a snare on beat 3 (channel 10), and a bass (program 33) holding
     /// B2 for two beats a bar, D3 in the last four.</summary>
-    static readonly byte[] Band = Smf(
+    internal static readonly byte[] Band = Smf(
         Mtrk([(0, Meta(0x51, 0x09, 0x27, 0xC0)), (0, Meta(0x59, 2, 1)), (0, Meta(0x58, 4, 2, 24, 8)), (0, Meta(0x06, "Verse"u8.ToArray()))]),
         Mtrk([(0, Meta(0x03, "Band"u8.ToArray())), (0, [0xC0, 33]),
             .. Enumerable.Range(0, 12).SelectMany(bar => (IEnumerable<(int, byte[])>)[
