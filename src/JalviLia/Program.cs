@@ -9,9 +9,11 @@ using Sculpt.Share;
 using Sculpt.Video;
 using static Sculpt.Share.ShareProtocol;
 
-// Settings: --listen <prefix> (every interface by default), --ffmpeg <path to ffmpeg> (without it Media Foundation on Windows, else ffmpeg).
+// Settings: --listen <prefix> (every interface by default), --ffmpeg <path to ffmpeg> (without it Media Foundation on Windows, else ffmpeg),
+// --beacon <address> the beacon is sent to (the LAN's broadcast by default).
 string Setting(string name, string fallback) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault() ?? fallback;
 string listen = Setting("--listen", $"http://+:{HttpPort}/");
+var beaconTo = new IPEndPoint(IPAddress.Parse(Setting("--beacon", IPAddress.Broadcast.ToString())), DiscoveryPort);
 string? ffmpeg = OperatingSystem.IsWindows() && !args.Contains("--ffmpeg") ? null : Setting("--ffmpeg", "ffmpeg");
 string renders = Folder(Kind.Renders);
 // The shared folders, one a kind under the user folder.
@@ -35,7 +37,7 @@ _ = Task.Run(async () =>
     using var udp = new UdpClient { EnableBroadcast = true };
     while (true)
     {
-        try { await udp.SendAsync(beacon, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort)); }
+        try { await udp.SendAsync(beacon, beaconTo); }
         catch (SocketException) { }   // no network just now
         await Task.Delay(3000);
     }

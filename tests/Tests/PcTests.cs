@@ -149,8 +149,8 @@ public sealed class PcTests : IDisposable
     {
         using var udp = new UdpClient();
         udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        udp.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
-        var (_, code, http) = await Start();
+        udp.Client.Bind(new IPEndPoint(IPAddress.Loopback, DiscoveryPort));
+        var (_, code, http) = await Start("--beacon", "127.0.0.1");
         int port = http.BaseAddress!.Port;
 
         var hello = FromJson<Hello>(await http.GetStringAsync("hello"))!;
