@@ -100,10 +100,12 @@ public static class Pipeline
         return (source, rate, frozen ?? Analyzer.Analyze(prepared), frozen is not null);
     }
 
+    /// <summary>A library sound made as the library makes it: its analysis sculpted at the default settings.</summary>
+    public static Sculpted SculptLibrary(string file) => SculptAuto(LoadLibrary(file).analysis, new SculptSettings()).result;
+
     /// <summary>The library sounds a song names (<see cref="Music.MidiSong.NeedsSounds"/>), each made as the library makes it; how many.</summary>
     public static int FillLibrarySounds(Music.Song song) =>
-        Music.MidiSong.FillSounds(song, f => SculptAuto(LoadLibrary(f).analysis, new SculptSettings()).result,
-            f => Library().FirstOrDefault(e => e.File == f)?.Name ?? f);
+        Music.MidiSong.FillSounds(song, SculptLibrary, f => Library().FirstOrDefault(e => e.File == f)?.Name ?? f);
 
     /// <summary>
     /// <c>--analyse &lt;folder&gt;</c>: for every WAV in the folder, writes its analysis file (<c>.ana</c>),

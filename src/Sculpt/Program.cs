@@ -62,7 +62,7 @@ var demo = Demo.For("timeline", focus, first: true, f => new Vec3(view.TimeToX(f
 // The lesson is shown with its own library sound; at "your turn" the user's sound is put back.
 var own = sound;
 demo.Steps[^1].Events.Add((0, () => Open(own)));
-Open(Pipeline.SculptAuto(Pipeline.LoadLibrary(TutorialConfig.DemoSoundOf("timeline")).analysis, new SculptSettings()).result.Sound);
+Open(Pipeline.SculptLibrary(TutorialConfig.DemoSoundOf("timeline")).Sound);
 DemoPlayer? lesson = new(demo);
 SK.Run(() =>
 {

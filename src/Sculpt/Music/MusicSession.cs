@@ -74,7 +74,7 @@ public sealed class MusicSession
         foreach (var t in Song.AllTracks)
         {
             NotesStarting(t, start, start + 1, opening);
-            if (BankOf(t) is { } bank) foreach (var n in opening) if (!bank.HasPcm(n.Midi)) bank.StorePcm(n.Midi, bank.RenderPitch(n.Midi));
+            if (BankOf(t) is { } bank) foreach (var n in opening) Render(bank, n.Midi);
         }
         mixer.Publish(state);
         mixer.JumpAndPlay(start);
@@ -260,7 +260,13 @@ public sealed class MusicSession
             .SelectMany(t => t.Notes.Select(n => (t.Bank, n.Midi))).Distinct()
             .Where(x => !x.Bank.HasPcm(x.Midi)).ToList();
         if (notes.Count > 0)
-            Task.Run(() => { foreach (var (bank, midi) in notes) if (!bank.HasPcm(midi)) bank.StorePcm(midi, bank.RenderPitch(midi)); });
+            Task.Run(() => { foreach (var (bank, midi) in notes) Render(bank, midi); });
+    }
+
+    /// <summary>Renders a note into its bank, unless the bank has it already.</summary>
+    private static void Render(SoundBank bank, int midi)
+    {
+        if (!bank.HasPcm(midi)) bank.StorePcm(midi, bank.RenderPitch(midi));
     }
 
     /// <summary>The click's bank: its two ticks, stored at the pitches the click is written on,
