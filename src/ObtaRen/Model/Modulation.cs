@@ -34,7 +34,7 @@ public sealed class Modulation
     {
         get => Target switch { ModTarget.Loudness => TremoloDb, ModTarget.Pitch => VibratoCents, _ => _depth };
         // Setting depth while the target is None clears both the tremolo and the vibrato.
-        set { _depth = value; ApplyLegacy(); }
+        set { _target = Target; _depth = value; ApplyLegacy(); }
     }
 
     private void ApplyLegacy()
