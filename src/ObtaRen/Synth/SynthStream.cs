@@ -285,6 +285,7 @@ public sealed class SynthStream
         Texture = p.Texture,
         Modulation = p.Modulation.Clone(),
         Formants = (double[]?)p.Formants?.Clone(),
+        Shape = (double[]?)p.Shape?.Clone(),
         Type = p.Type,
         Interpolation = p.Interpolation
     };
