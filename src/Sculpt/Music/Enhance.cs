@@ -578,14 +578,14 @@ public sealed class Enhance
             sum += n.Beat * 7.0 + n.Midi;
 
         int count = t.Notes.Count;
-        int bars = t.Bars;
+        double length = t.LengthBeats(beatsPerBar);
         Sound sound = t.Sound;
-        // Analysis reruns only when the note count, a beat/pitch checksum, the bar count or the
+        // Analysis reruns only when the note count, a beat/pitch checksum, the loop length or the
         // Sound reference change.
-        if (count != vis.Key.Item1 || sum != vis.Key.Item2 || bars != vis.Key.Item3 || !ReferenceEquals(sound, vis.Key.Item4))
+        if (count != vis.Key.Item1 || sum != vis.Key.Item2 || length != vis.Key.Item3 || !ReferenceEquals(sound, vis.Key.Item4))
         {
-            vis.Key = (count, sum, bars, sound);
-            vis.Arr = Analyse(t.Notes, t.LengthBeats(beatsPerBar), p, bpm);
+            vis.Key = (count, sum, length, sound);
+            vis.Arr = Analyse(t.Notes, length, p, bpm);
             vis.Variant = VariantOf(t.Id, p);
         }
         vis.P = p;
