@@ -868,7 +868,7 @@ public sealed class MusicMixer
         // The new gain is the lesser of the recovered gain and this chunk's need, so a peak takes
         // the gain down in one chunk while recovery is gradual.
         double release = Math.Min(target, limitGain + (1.0 - limitGain) * rise);
-        float tgt = hadFade ? 1f : Volatile.Read(ref duck), dCur = hadFade ? 1f : duckNow;
+        float tgt = hadFade ? 1f : Volatile.Read(ref duck) * Volatile.Read(ref narrationDuck), dCur = hadFade ? 1f : duckNow;
         for (int c = 0; c < chCount; c++)
         {
             float[] s = outCh[c];
