@@ -37,6 +37,7 @@ public sealed class MusicPlayer
     public void Start()
     {
         if (running) return;
+        Stop();
         Error = null;
         string? fLog = null;
 
