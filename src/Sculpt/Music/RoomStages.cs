@@ -289,8 +289,8 @@ public sealed class RoomStages
         // answers stale.
         {
             // A surface's frame in the rig is worked out again every frame, because the rig moves
-            // while the plan stays in world space. Free reads these fields.
-            foreach (var s in built.Surfaces) { s.O = toRig.Transform(s.Plane.O); s.Ex = toRig.TransformNormal(s.Plane.Ax); s.Ey = toRig.TransformNormal(s.Plane.Ay); }
+            // and a carried plan moves with the floor. Free reads these fields.
+            foreach (var s in built.Surfaces) { s.O = toRig.Transform(builtToWorld.Transform(s.Plane.O)); s.Ex = toRig.TransformNormal(builtToWorld.TransformNormal(s.Plane.Ax)); s.Ey = toRig.TransformNormal(builtToWorld.TransformNormal(s.Plane.Ay)); }
             // A new Result object bumps version, and every cached Assigned answer goes stale on
             // its next StageFor.
             if (built != assignedFor) { assignedFor = built; version++; }
@@ -338,7 +338,7 @@ public sealed class RoomStages
         }
         // The grids and Footprint expect the floor's normal to point up. Flipping both Az and Ay
         // keeps Ax × Ay = Az.
-        if (floor.Az.y < 0) { floor.Az = -floor.Az; floor.Ay = -floor.Ay; }   // keep the builder's handedness
+        if (floor.Az.y < 0) { floor.Az = -floor.Az; floor.Ay = -floor.Ay; floor.Outline = floor.Outline.Select(v => new Vec2(v.x, -v.y)).ToArray(); }   // keep the builder's handedness
         var floorY = floor.O.y;
 
         // Footprints in the floor's plane: the horizontal planes' outlines and the boxes'.
@@ -701,7 +701,8 @@ public sealed class RoomStages
         if (a == null) a = new Assigned();
         a.Src = srcRig; a.Pref = prefersWall;
         a.Version = version; a.Asked = frame;
-        a.Ok = Assign(trackId, srcRig, headRig, prefersWall, out a.Pl, out a.AtW, out a.R);
+        a.Ok = Assign(trackId, srcRig, headRig, prefersWall, out var pl, out var atW, out var r);
+        a.Pl = pl; a.AtW = atW; a.R = r;
         assigned[trackId] = a;
         Assignments++;
         st = a.Pl;
@@ -744,14 +745,15 @@ public sealed class RoomStages
         {
             var pl = places[i];
             var kind = b.Surfaces[pl.Surface].Kind;
-            var rel = pl.World - head;
+            var plW = builtToWorld.Transform(pl.World);
+            var rel = plW - head;
             rel.y = 0;
             var hd = Len(rel);
             if (hd < KitClear) continue;
             var facing = Vec3.Dot(flat, rel / hd);
             // Only spots within 60° of the horizontal direction to the source count.
             if (facing < 0.5f) continue;
-            var plElevation = MathF.Atan2(pl.World.y - head.y, hd);
+            var plElevation = MathF.Atan2(plW.y - head.y, hd);
             var room = Math.Min(pl.Clear, 1f);
             // Facing outweighs everything else. For example, a spot straight ahead scores 5 for
             // facing, while one at 60° scores 2.5. Clearance above 1 m adds no more.
@@ -762,12 +764,12 @@ public sealed class RoomStages
             score += (upright ? KitClear * prefersWall : KitClear * (1 - prefersWall)) - (kind == SurfaceKind.Air ? 0.3f : 0);
             foreach (var (at, r) in taken)
             {
-                var overlap = room + r - Dist(at, pl.World);
+                var overlap = room + r - Dist(at, plW);
                 // The overlap with another track's disc is divided by the two radii added
                 // together, so the penalty is never more than 0.8.
                 if (overlap > 0) score -= 0.8f * overlap / (room + r);
             }
-            if (had && Dist(mine.AtW, pl.World) < 0.3f) score += 0.3f;   // stay where it stood
+            if (had && Dist(mine.AtW, plW) < 0.3f) score += 0.3f;   // stay where it stood
             if (score > bestScore) { bestScore = score; best = i; }
         }
         var up = new Vec3(0, 1, 0);
@@ -777,13 +779,14 @@ public sealed class RoomStages
         var place = places[best];
         var surface = b.Surfaces[place.Surface];
         var radius = Math.Min(place.Clear, 1f);
-        atW = place.World; atR = radius;
+        var placeW = builtToWorld.Transform(place.World);
+        atW = placeW; atR = radius;
         // The stage shrinks when the spot is nearer than the source, and never below 0.3. For
         // example, a spot 1.5 m away for a source 3 m away gives 0.5.
-        var scale = Math.Clamp(Len(place.World - head) / Math.Max(dist, 0.5f), 0.3f, 1f);
+        var scale = Math.Clamp(Len(placeW - head) / Math.Max(dist, 0.5f), 0.3f, 1f);
         scale = Math.Min(scale, Math.Max(0.3f, radius / 0.8f));
         // Surface anchors are raised 5 mm along the plane's normal, off the plane.
-        var anchor = toRig.Transform(surface.Kind == SurfaceKind.Air ? place.World : place.World + surface.Plane.Az * 0.005f);
+        var anchor = toRig.Transform(surface.Kind == SurfaceKind.Air ? placeW : placeW + builtToWorld.TransformNormal(surface.Plane.Az) * 0.005f);
         st.OnSurface = true;
         st.Surface = place.Surface;
         st.Radius = radius;
@@ -794,15 +797,15 @@ public sealed class RoomStages
             var air = radius * 0.8f;
             scale = Math.Min(scale, Math.Max(0.3f, air / PlayerClear));
             Floating(ref st, anchor, headRig, upR, scale, "the air");
-            SetBound(ref st, place.World, new Vec3(1, 0, 0), up, new Vec3(0, 0, 1), new Vec3(air, air, air));
+            SetBound(ref st, placeW, new Vec3(1, 0, 0), up, new Vec3(0, 0, 1), new Vec3(air, air, air));
         }
         else if (surface.Kind == SurfaceKind.Wall)
         {
             // Upright against the wall, as deep as the room in front of it allows.
-            var n = surface.Plane.Az;
+            var n = builtToWorld.TransformNormal(surface.Plane.Az);
             // Measured out from the wall between 15 cm and 80 cm, and at least 37.5 cm, the 2.5 ×
             // start floor.
-            var depth = FreeAlong(b, place.World, n, 0.15f, 0.8f);
+            var depth = FreeAlong(b, place.World, surface.Plane.Az, 0.15f, 0.8f);
             var nR = Norm(toRig.TransformNormal(n));
             st.Horizontal = false;
             st.N = nR;
@@ -816,7 +819,7 @@ public sealed class RoomStages
             // a scaled unit lower.
             st.Origin = anchor + nR * Math.Min(0.2f, depth * 0.5f) - upR * (0.5f * scale);
             st.Depth = Math.Clamp(depth / 1.4f, 0.15f, 0.35f);
-            SetBound(ref st, place.World + n * (depth / 2), Norm(Vec3.Cross(up, n)), up, n, new Vec3(radius, radius, depth / 2));
+            SetBound(ref st, placeW + n * (depth / 2), Norm(Vec3.Cross(up, n)), up, n, new Vec3(radius, radius, depth / 2));
         }
         else
         {
@@ -837,7 +840,7 @@ public sealed class RoomStages
             st.Origin = anchor;
             st.Depth = 1f;
             scale = Math.Min(scale, Math.Max(0.3f, height / 1.4f));
-            SetBound(ref st, place.World + up * (height / 2), new Vec3(1, 0, 0), up, new Vec3(0, 0, 1), new Vec3(radius, height / 2, radius));
+            SetBound(ref st, placeW + up * (height / 2), new Vec3(1, 0, 0), up, new Vec3(0, 0, 1), new Vec3(radius, height / 2, radius));
         }
         st.Scale = scale;
         return true;
@@ -930,9 +933,7 @@ public sealed class RoomStages
         var open = 0f;                       // how far along the line is still room
         for (var d = 0.3f; d <= dist; d += 0.1f)
         {
-            // The test here runs on world points against the plan's frame without worldToBuilt,
-            // unlike InsideRoom.
-            if (!Inside(b, head + n * d)) break;
+            if (!Inside(b, worldToBuilt.Transform(head + n * d))) break;
             open = d;
         }
         // Room round the performer from what is free along the line, and stood back
@@ -944,7 +945,7 @@ public sealed class RoomStages
         if (open < 0.9f) reach = Math.Max(0.5f, open * PlayerClear);
         var p = head + n * reach;
         // Held at least 40 cm plus the radius above the floor, and the radius below the roof.
-        p.y = Math.Clamp(p.y, b.FloorY + 0.4f + d2, b.TopY - d2);
+        p.y = Math.Clamp(p.y, FloorWorldY + 0.4f + d2, TopWorldY - d2);
         // Where the performer now stands, and how much stage round it — registered so
         // the others see this spot as taken.
         atW = p; atR = d2;
