@@ -181,7 +181,7 @@ public sealed class Track
     {
         Channel = Channel,
         Bars = Bars,
-        Notes = [.. Notes.Select(n => new Note { Beat = n.Beat, Midi = n.Midi, Velocity = n.Velocity, Length = n.Length })],
+        Notes = [.. Notes.Select(n => new Note { Beat = n.Beat, Midi = n.Midi, Velocity = n.Velocity, Length = n.Length, SilentBefore = n.SilentBefore })],
     };
 
     /// <summary>A copy that owns its own <see cref="Channel"/>, so the original's level, pan and plug-ins
