@@ -29,7 +29,16 @@ public sealed record SongState(
 	/// <summary>Mix buses: for every track the index of its bus, and for every bus
 	/// the first track playing into it. Tracks sharing a non-negative Bus share a
 	/// bus; a track with a negative Bus gets its own.</summary>
-	public (int[] busOfTrack, TrackState[] busTracks) Buses { get; } = MakeBuses(Tracks);
+	public (int[] busOfTrack, TrackState[] busTracks) Buses => _buses;
+
+	readonly (int[] busOfTrack, TrackState[] busTracks) _buses = MakeBuses(Tracks);
+	readonly TrackState[] _tracks = Tracks;
+
+	public TrackState[] Tracks
+	{
+		get => _tracks;
+		init { _tracks = value; _buses = MakeBuses(value); }
+	}
 
 	static (int[] busOfTrack, TrackState[] busTracks) MakeBuses(TrackState[] tracks)
 	{
