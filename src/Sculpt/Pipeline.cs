@@ -403,10 +403,10 @@ public static class Pipeline
     public static (int root, double offset) SoundingRoot(Sound s)
     {
         // Example: with RootMidi 60 and a centre of +30 cents, exact is 60.3, giving root 60 and
-        // offset 0.3. With a centre of +70, exact is 60.7, giving root 61 and a leftover of -0.3,
-        // which is written as 0, so only upward remainders above half a cent survive.
+        // offset 0.3. With a centre of +70, exact is 60.7, giving root 60 and offset 0.7; the root
+        // is always the note at or below, so only remainders above half a cent are written.
         double exact = s.RootMidi + PitchCentreCents(s) / 100.0;
-        int root = (int)Math.Round(exact);
+        int root = (int)Math.Floor(exact);
         double leftover = exact - root;
         // The root is clamped into the MIDI range 0..127; the offset is computed before clamping.
         return (Math.Clamp(root, 0, 127), leftover > 0.005 ? leftover : 0.0);

@@ -71,6 +71,18 @@ public sealed class PipelineTests : IDisposable
     }
 
     [Fact]
+    public void AWavExportOfASoundBetweenSemitonesIsTunedUpFromTheNoteBelow()
+    {
+        var sound = new Sound { RootMidi = 57, DurationSec = 0.6, Layers = [new Layer { Points = [Voiced(0, 70), Voiced(0.3, 70), Voiced(0.6, 70)] }] };
+
+        var written = Pipeline.Export(Path.Combine(dir, "take.wav"), new Sculpted(new FrameAnalysis(), sound, 57), new SculptSettings(), batch: false);
+
+        byte[] wav = File.ReadAllBytes(written[0]);
+        int smpl = wav.AsSpan().IndexOf("smpl"u8) + 8;
+        Assert.Equal((57, 0.7), (BitConverter.ToInt32(wav, smpl + 12), Math.Round(BitConverter.ToUInt32(wav, smpl + 16) / 4294967296.0, 3)));
+    }
+
+    [Fact]
     public void AnMp3ExportWritesAnMp3OfTheSound()
     {
         var written = Pipeline.Export(Path.Combine(dir, "take.wav"), Bundled.Value, new SculptSettings(), batch: false, mp3: true);
