@@ -75,8 +75,8 @@ public static class GpuLineCpu
         }
     }
 
-    // Box keep-mask fade: 1 outside the line's box, easing to 0 across the zone
-    // straddling each face, and 0 deep inside it.
+    // Box keep-mask fade: 1 inside the line's box, easing to 0 across the zone
+    // straddling each face, and 0 well outside it.
     public static float BoxFade(ReadOnlySpan<Color> boxes, float track, Vec3 p)
     {
         if (track < -0.5f) return 1f;
@@ -97,8 +97,8 @@ public static class GpuLineCpu
         float sd = MathF.Max(MathF.Max(du > 0 ? du - e1.a : -du - e2.a,
                                        dv > 0 ? dv - e3.r : -dv - e3.g),
                              dw > 0 ? dw - e3.b : -dw - e3.a);
-        // The fade straddles each face from 0.05 inside to 0.04 outside, so a point 0.05 or more
-        // inside the box gets 0.
+        // The fade straddles each face from 0.05 inside to 0.04 outside, so a point 0.04 or more
+        // outside the box gets 0.
         return 1f - Smooth(-0.05f, 0.04f, sd);
     }
 
