@@ -41,9 +41,9 @@ public sealed class MusicPlayer
         Error = null;
         string? fLog = null;
 
-        decoder ??= BinauralDecoder.TryCreate(48000, Chunk, out fLog);
+        decoder ??= BinauralDecoder.TryCreate(MusicMixer.Rate, Chunk, out fLog);
         if (decoder != null)
-        direct = StereoOut.TryOpen(48000, out fLog);
+        direct = StereoOut.TryOpen(MusicMixer.Rate, out fLog);
 
         /// No music is not a reason to stop the whole app 
         if (decoder == null || direct == null)

@@ -94,7 +94,7 @@ public static class SongExport
         int bars = SongBars(song);
         // Frames at 48 kHz. For example, 64 beats at 120 bpm is 32 s, or 1,536,000 frames. Every
         // pass uses this same count.
-        long songFrames = (long)Math.Round(song.TotalBeats * 60.0 / song.Bpm * 48000);
+        long songFrames = (long)Math.Round(song.TotalBeats * 60.0 / song.Bpm * MusicMixer.Rate);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         float gain = 1;
         double measured = double.NaN;
@@ -114,7 +114,7 @@ public static class SongExport
         }
         var mw = (opt.As == Format.Stereo ? new LoudnessMeter(2) : null);
         PassResult main;
-        using (var w = new MultiWriter24(path, 48000, opt.Channels))
+        using (var w = new MultiWriter24(path, MusicMixer.Rate, opt.Channels))
             main = Pass(session, mixer, opt.As, gain, true, w, mw, songFrames, tail,
                 f => progress?.Invoke(mainFrom + (mainTo - mainFrom) * f, "Mixing"), cancel,
                 opt.FirstOrder);
@@ -172,7 +172,7 @@ public static class SongExport
                 string stemPath = Path.Combine(dir, audible[k].name + ".wav");
                 double from = mainTo + (1 - mainTo) * k / audible.Count;
                 double span = (1 - mainTo) / audible.Count;
-                using (var w = new MultiWriter24(stemPath, 48000, opt.Channels))
+                using (var w = new MultiWriter24(stemPath, MusicMixer.Rate, opt.Channels))
                     Pass(session, mixer, opt.As, gain, limiter: false,
                          w, null, songFrames, main.Tail,            // Same length as the mix, every stem.
                          f => progress?.Invoke(from + span * f, $"Stem {k + 1} of {audible.Count}"), cancel,
@@ -231,7 +231,7 @@ public static class SongExport
         mixer.Pause();
         double floor = Math.Pow(10, TailFloorDb / 20);
         int quiet = 0, quietFor = 10;
-        int tailCap = (int)(48000 * MaxTailSec / Chunk);
+        int tailCap = (int)(MusicMixer.Rate * MaxTailSec / Chunk);
         var tailAll = Enumerable.Range(0, channelCount).Select(_ => new List<float>()).ToArray();
         int tailChunks = 0;
         // With a fixed tail the loop runs until exactly that many frames are gathered, however
