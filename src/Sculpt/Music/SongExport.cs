@@ -16,7 +16,7 @@ public static class SongExport
     // because it is a limit of the thing being made and not of the person making it.
     public const int VoiceLimit = 64; // Matches MusicMixer's render cap - what most songs ever reach.
     public const int MaxBars = 64;
-    public const double TailFloorDb = -70; // In E22 resonant sound sits -69..-60 dB; -70 drains it.
+    public const double TailFloorDb = -70; // Resonant sound sits -69..-60 dB; -70 drains it.
     public const double MaxTailSec = 8;    // Backstop; the decay ends long before this.
     /// <summary>Where finished songs are kept. Tests redirect it so an export is never written
     /// into the hand's own library.</summary>
@@ -59,7 +59,7 @@ public static class SongExport
         var session = new MusicSession(mixer, null, "", null);
         session.LoadSong(song);
 
-        // §30: when the measurement is asked for, the offline render is three passes with the
+        // When the measurement is asked for, the offline render is three passes with the
         // progress split between them, same as normalisation: the first 40% prepares every note
         // (the only pass with CPU to spare), the next 10% measures, and the remaining 50% is the
         // answer. A song without Normalise or Stems runs exactly as it did - one pass, every bar
@@ -124,7 +124,7 @@ public static class SongExport
         // reports the gain that was actually applied.
         double loudness = mw != null ? mw.Integrated()
                          : (double.IsFinite(measured) ? measured + 20 * Math.Log10(gain) : double.NaN);
-        // §41: when Stems is on, the same render runs once more per audible layer - the layer
+        // When Stems is on, the same render runs once more per audible layer - the layer
         // (`Channel`) being the unit the hand actually had a hand on: each track of a song, and
         // the click on its own channel too, because a song does not have to include the click
         // in its mix and still be something the hand would want to render on its own. Solo and
@@ -344,7 +344,7 @@ public static class SongExport
     public sealed record Options(bool IncludeClick = false, Format As = Format.Stereo, bool FirstOrder = false, bool Normalise = false, bool Stems = false)
     {
         /// <summary>The file's channel count: 2 stereo, a first order file's 4 (FirstOrder by
-        /// request, or a 360 video, which is first order by §21) or 16 at third order
+        /// request, or a 360 video, which is first order) or 16 at third order
         /// (without FirstOrder).</summary>
         public int Channels => As switch
         {
