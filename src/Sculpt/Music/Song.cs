@@ -593,10 +593,9 @@ public sealed class Song
     public static Track NewClick(int beatsPerBar = 4)
     {
         var t = new Track { Name = "Click", IsClick = true, Bars = 1, Volume = 0.6f, Place = Track.ClickPlace };
-        // Pitches 84 and 72 match Clicks.AccentMidi and BeatMidi, with the downbeat also at full
-        // velocity.
+        // The downbeat takes the accent and full velocity.
         for (int b = 0; b < beatsPerBar; b++)
-            t.Notes.Add(new Note { Beat = b, Midi = b == 0 ? 84 : 72, Velocity = b == 0 ? 1f : 0.7f });
+            t.Notes.Add(new Note { Beat = b, Midi = b == 0 ? Clicks.AccentMidi : Clicks.BeatMidi, Velocity = b == 0 ? 1f : 0.7f });
         return t;
     }
 

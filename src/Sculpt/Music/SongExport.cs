@@ -110,7 +110,7 @@ public static class SongExport
             tail = trial.Tail;
             measured = meter.Integrated();
             if (opt.Normalise && double.IsFinite(measured))
-                gain = (float)Math.Clamp(Math.Pow(10, (-14 - measured) / 20), MinGain, MaxGain);
+                gain = (float)Math.Clamp(Math.Pow(10, (LoudnessMeter.TargetLufs - measured) / 20), MinGain, MaxGain);
         }
         var mw = (opt.As == Format.Stereo ? new LoudnessMeter(2) : null);
         PassResult main;
@@ -272,7 +272,7 @@ public static class SongExport
     /// Always first order: four channels, the common format a 360 reader plays without a decoder.</summary>
     public static Result RenderVideo(SongFile.SongData data, string path, Options opt, string title,
                                      Action<double, string>? progress = null, CancellationToken cancel = default,
-                                     int width = 3840, int height = 1920)
+                                     int width = VideoWidth, int height = VideoHeight)
     {
         // The temp name is derived from the target path, so it lands in the same folder; the
         // finally block deletes it even on cancel or failure, ignoring delete errors.

@@ -272,7 +272,7 @@ public static class SongFile
     /// has a usable length.
     /// </summary>
     public static (int Bars, List<Note> Notes) LaneOf(LaneData d)
-        => (System.Math.Clamp(d.Bars, 1, 64), NotesFrom(d.Notes));
+        => (System.Math.Clamp(d.Bars, Track.MinBars, Track.MaxBars), NotesFrom(d.Notes));
 
     /// <summary>
     /// Compact, with enums written as their names, so a renumbered enum does not change what a
@@ -435,8 +435,8 @@ public static class SongFile
             Scale = data.Scale,
             Snap = data.Snap,
             SnapBeats = data.SnapBeats,
-            FadeInSec = System.Math.Clamp(double.IsFinite(data.FadeInSec) ? data.FadeInSec : 0, 0, 60),
-            FadeOutSec = System.Math.Clamp(double.IsFinite(data.FadeOutSec) ? data.FadeOutSec : 0, 0, 60),
+            FadeInSec = System.Math.Clamp(double.IsFinite(data.FadeInSec) ? data.FadeInSec : 0, 0, Song.MaxFadeSec),
+            FadeOutSec = System.Math.Clamp(double.IsFinite(data.FadeOutSec) ? data.FadeOutSec : 0, 0, Song.MaxFadeSec),
             PitchShortNotes = data.PitchShortNotes ?? true,
         };
         // The channels: the click first, then the others with their sounds, place and settings.
@@ -464,10 +464,10 @@ public static class SongFile
                 Source = isClick || sound == null
                     ? null
                     : new Sculpted(new ObtaRen.Analysis.FrameAnalysis(), sound, sound.RootMidi),
-                Octave = System.Math.Clamp(d.Octave, 1, 7),
+                Octave = System.Math.Clamp(d.Octave, Track.MinOctave, Track.MaxOctave),
                 Mute = d.Mute,
                 Solo = d.Solo,
-                Volume = System.Math.Clamp(d.Volume, 0, 2),
+                Volume = System.Math.Clamp(d.Volume, 0, Track.MaxVolume),
                 Place = d.Place is { Length: 3 } p && p.All(float.IsFinite) ? new System.Numerics.Vector3(p[0], p[1], p[2]) : null,
                 Visual = isClick || d.Visual == null || !System.Enum.TryParse<VisEffect>(d.Visual, true, out var v) ? null : v,
             };
@@ -478,7 +478,7 @@ public static class SongFile
                 if (clickTrack == null)
                 {
                     // A click missing its bars gets 1.
-                    clickTrack = new Track { Channel = ch, Bars = System.Math.Clamp(d.Bars ?? 1, 1, 64),
+                    clickTrack = new Track { Channel = ch, Bars = System.Math.Clamp(d.Bars ?? 1, Track.MinBars, Track.MaxBars),
                         Notes = NotesFrom(d.Notes) };
                     song.Channels.Insert(0, ch);
                 }
@@ -505,7 +505,7 @@ public static class SongFile
                 sec.Tracks.Add(new Track
                 {
                     Channel = inputs[i],
-                    Bars = System.Math.Clamp(lane?.Bars ?? 4, 1, 64),
+                    Bars = System.Math.Clamp(lane?.Bars ?? 4, Track.MinBars, Track.MaxBars),
                     Notes = NotesFrom(lane?.Notes),
                 });
             }
