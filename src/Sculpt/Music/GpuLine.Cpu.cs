@@ -20,7 +20,7 @@ public static class GpuLineCpu
         {
             // Each slot owns 14 consecutive rows; the alpha of the first four rows carries Start,
             // Life, Kind and Trail, the rest are read whole as Vec4.
-            int o = slot * 14;
+            int o = slot * GpuLines.Texels;
             return new Row
             {
                 Origin = V(rows[o]), Start = rows[o].a,
@@ -54,7 +54,7 @@ public static class GpuLineCpu
         Span<Vec3> ps = points <= 128 ? stackalloc Vec3[points] : new Vec3[points];
         for (int i = 0; i < pool; i++)
         {
-            int o = i * 14;
+            int o = i * GpuLines.Texels;
             float age = t - rows[o].a;
             // A line is live only while 0 <= age <= Life, reading Start and Life straight from the
             // first two rows before building the full Row.
@@ -82,7 +82,7 @@ public static class GpuLineCpu
         if (track < -0.5f) return 1f;
         // The track index is rounded to nearest and each box takes four rows, so track 2.4 reads
         // rows 8 to 11.
-        int c = (int)(track + 0.5f) * 4;
+        int c = (int)(track + 0.5f) * GpuLines.BoxTexels;
         // A missing box or one whose first alpha is below 0.5 counts as disabled and leaves the
         // line fully visible.
         if (c + 3 >= boxes.Length || boxes[c].a < 0.5f) return 1f;
@@ -376,7 +376,7 @@ public static class GpuLineCpu
         else if (kind > 7.5f)
         {
             float a = Flag(l, 8) ? MathF.Min(age, head) : age;
-            p = PathAt(paths, 64, (int)(l.Rel.z + 0.5f), l.Phys.w + l.Phys.z * a - u * l.Trail) + l.A
+            p = PathAt(paths, GpuLines.PathPoints, (int)(l.Rel.z + 0.5f), l.Phys.w + l.Phys.z * a - u * l.Trail) + l.A
                 + l.B * MathF.Sin(MathF.Tau * l.Misc.y * u + l.Misc.z);
             c = l.Origin;
         }

@@ -147,8 +147,8 @@ public sealed class GpuLines
     readonly Color[] boxData = new Color[BoxTexels * MaxTracks]; 
     bool boxesDirty = true; 
 
-    readonly Color[] pathData   = new Color[64 * 65];
-    readonly float[] pathLength = new float[64];
+    readonly Color[] pathData   = new Color[MaxPaths * (PathPoints + 1)];
+    readonly float[] pathLength = new float[MaxPaths];
     readonly Color[] levels     = new Color[MaxTracks];
     bool             pathsDirty = true, levelsDirty = true, meshStale = true;
 
