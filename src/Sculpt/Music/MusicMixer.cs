@@ -1232,7 +1232,7 @@ public sealed class MusicMixer
     {
         if (v.FadeIn <= 0) return 1.0;
         // The ramp climbs from 0 to 1 over StartFade samples as FadeIn counts down.
-        return 1.0 - (v.FadeIn-- / 240.0);
+        return 1.0 - (v.FadeIn-- / (double)StartFade);
     }
 
     /// <summary>

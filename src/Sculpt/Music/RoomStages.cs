@@ -368,8 +368,8 @@ public sealed class RoomStages
             else foreach (var fp in footprints)
             {
                 if (RoomGeometry.Inside(fp, q)) return 0;
-                // Footprint edges are kept 15 cm further off, the same as ObstacleMargin.
-                d = Math.Min(d, RoomGeometry.EdgeDistance(fp, q) - 0.15f);
+                // Footprint edges are kept ObstacleMargin (15 cm) further off.
+                d = Math.Min(d, RoomGeometry.EdgeDistance(fp, q) - ObstacleMargin);
             }
             d = Math.Min(d, HDist(w, head) - PlayerClear);
             d = Math.Min(d, HDist(w, kit) - KitClear);
