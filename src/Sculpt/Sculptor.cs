@@ -83,7 +83,7 @@ public sealed partial class Sculptor
 	/// </summary>
 	public const double DefaultMinLeftSec = 0.05;
 	public const double HitMinLeftSec = 0.01;
-	public static double MinLeftSec = 0.05;
+	public static double MinLeftSec = DefaultMinLeftSec;
 
 	/// <summary>How long the joint left by a cut is, in seconds.</summary>
 	public const double CutJoinSec = 0.005;

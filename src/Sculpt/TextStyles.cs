@@ -73,7 +73,7 @@ public static class TextStyles
         CoilName = InWindow(Body, CoilNameSize * Scale);
         Record = InWindow(Body, WindowSize * Scale, RecordColour);
         // Button glyphs are 0.01 × 0.8 × 3 = 0.024 m tall.
-        ShapesForButtons = InWindow(Shapes, WindowSize * 0.8f * 3f);
+        ShapesForButtons = InWindow(Shapes, WindowSize * Scale * 3f);
 
         // Room styles take the default character height as their size and never use the window
         // material.

@@ -572,12 +572,8 @@ public static class Tuning
 
         /// <summary>Eye tracking on. Off uses head gaze instead.</summary>
         public static bool On = true;
-        /// <summary>
-        /// These start at the literal 80 while Reset uses DefaultEyeFovDeg and DefaultHeadFovDeg.
-        /// The two agree only while the defaults stay 80.
-        /// </summary>
-        public static float EyeFovDeg = 80f;
-        public static float HeadFovDeg = 80f;
+        public static float EyeFovDeg = DefaultEyeFovDeg;
+        public static float HeadFovDeg = DefaultHeadFovDeg;
         public static float ButtonNear = DefaultButtonNear;
         /// <summary>
         /// ButtonKeep (0.07) is larger than ButtonNear (0.05) at rest.

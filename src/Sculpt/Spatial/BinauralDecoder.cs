@@ -38,13 +38,13 @@ public sealed class BinauralDecoder : IDisposable
         {
             speakerLayout = new Phonon.SpeakerLayout { type = Phonon.SpeakerStereo },
             hrtf = hrtf,
-            maxOrder = 3,
+            maxOrder = Ambisonics.Order,
         };
         r = Phonon.iplAmbisonicsDecodeEffectCreate(context, ref audio, ref decode, out effect);
         if (r != Phonon.StatusSuccess)
             throw new InvalidOperationException($"Steam Audio: no ambisonics decoder (error {r}).");
 
-        input = new Phonon.Buffer(16, frame);
+        input = new Phonon.Buffer(Ambisonics.Channels, frame);
         output = new Phonon.Buffer(2, frame);
     }
 
@@ -78,11 +78,11 @@ public sealed class BinauralDecoder : IDisposable
     public void Decode(float[][] bed, Quaternion head, float[] left, float[] right)
     {
         // Each bed channel must hold at least Frame samples, since exactly Frame are copied.
-        for (int ch = 0; ch < 16; ch++) input.Write(ch, bed[ch]);
+        for (int ch = 0; ch < Ambisonics.Channels; ch++) input.Write(ch, bed[ch]);
 
         var p = new Phonon.DecodeParams
         {
-            order = 3,
+            order = Ambisonics.Order,
             hrtf = hrtf,
             binaural = 1,
             orientation = new Phonon.CoordinateSpace3

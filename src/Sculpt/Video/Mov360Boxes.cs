@@ -65,10 +65,8 @@ public static partial class Mov360
                                 BE32(b, 0);
                                 BE32(b, 0);
                                 BE32(b, 0);
-                                // The media timescale is hard-coded rather than taken from
-                                // VideoTimescale. Both are 30000, so frames × delta is the
-                                // duration in ticks.
-                                BE32(b, 30000);
+                                // At VideoTimescale, frames × delta is the duration in ticks.
+                                BE32(b, VideoTimescale);
                                 BE32(b, (uint)(frames * delta));
                                 BE16(b, 0x55c4);
                                 BE16(b, 0);
