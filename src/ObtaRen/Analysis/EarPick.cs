@@ -495,14 +495,14 @@ public static class EarPick
             // Any source slower than 32 kHz falls back to the analysis samples, which the rate
             // here takes to be 16 kHz.
             bool over = source != null && source.Length > 0 && sourceRate >= HiRate;
-            int rate = over ? HiRate : 16000;
+            int rate = over ? HiRate : Analyzer.SampleRate;
             float[] s = over ? Resampler.Resample(source!, sourceRate, rate, 16) : a.Samples;
             int bands = 0;
             // Example: at 16 kHz the limit is 6401 Hz, giving 21 third-octave bands from 50 Hz to
             // 6400 Hz. At 32 kHz there are 24 bands up to 12800 Hz. The +1 keeps the exact 2^7
             // edge despite rounding.
             while (50 * Math.Pow(2, (bands + 1) / 3.0) <= 0.4 * rate + 1) { bands++; }
-            return new Ear { Rate = rate, Hop = rate / 100, Win = 1024 * rate / 16000, Samples = s, Edges = Enumerable.Range(0, bands + 1).Select(k => 50 * Math.Pow(2, k / 3.0)).ToArray() };
+            return new Ear { Rate = rate, Hop = rate / 100, Win = 1024 * rate / Analyzer.SampleRate, Samples = s, Edges = Enumerable.Range(0, bands + 1).Select(k => 50 * Math.Pow(2, k / 3.0)).ToArray() };
         }
     }
 }

@@ -27,7 +27,7 @@ public static class FormantAnalyzer
     {
         // The hop, window and the pole-to-frequency maths all assume the input is already at this
         // rate.
-        int sr = 16000;
+        int sr = Analyzer.SampleRate;
         var window = new double[Window];
         // Hann window, computed once and reused for every frame.
         for (int i = 0; i < Window; i++) window[i] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (Window - 1));

@@ -37,7 +37,7 @@ public static class Tracer
         var voiced = new bool[n];
         for (int i = 0; i < n; i++)
             // Ignore octave mistakes: 32Hz (a low rumble) and 3836 (squeaky breath).
-            voiced[i] = heard[i] && a.Periodicity[i] > 0.45 && a.PitchHz[i] >= 40 && a.PitchHz[i] <= 3000;
+            voiced[i] = heard[i] && a.Periodicity[i] > 0.45 && a.PitchHz[i] >= Analyzer.MinF0 && a.PitchHz[i] <= Analyzer.MaxF0;
 
         // Coughs have some tone for a while, but when you look up close, each tiny wobble is too big for a real note.
         foreach (var (start, end) in Runs(voiced, true).ToList())
@@ -100,7 +100,7 @@ public static class Tracer
                 // all heard energy.
                 if (voiced[i]) weakRough += amount;
                 else if (a.Periodicity[i] >= RoughMinPeriodicity
-                         && a.PitchHz[i] >= 40 && a.PitchHz[i] <= RoughMaxHz)
+                         && a.PitchHz[i] >= Analyzer.MinF0 && a.PitchHz[i] <= RoughMaxHz)
                 {
                     roughPool.Add((69 + 12 * Math.Log2(a.PitchHz[i] / 440), amount));
                     roughChain[i] = true;
@@ -709,7 +709,7 @@ public static class Tracer
             double bright = Math.Clamp(Math.Log(Math.Max(centroid, 1) / 200) / Math.Log(40), 0, 1);
 
             (double Prominence, double StartHz, double EndHz, double DecaySec, double Buzz) thump = a.Samples.Length > 0
-                ? Analyzer.MeasureThump(a.Samples, Math.Max(0, t * 16000 / 1000 - 80))
+                ? Analyzer.MeasureThump(a.Samples, Math.Max(0, t * Analyzer.SampleRate / 1000 - 80))
                 : (0.0, 120.0, 60.0, 0.10, 0.5);
             hits.Add(new HitPoint
             {

@@ -288,7 +288,7 @@ public static class SynthReference
 		var tex = Textures.Get(h.Texture);
 		var body = new Body();
 		body.Configure(tex, rootHz, sr, tex.BodyTracksPitch ? 1.0 : null);
-		double noiseBodyMix = tex.NoiseBodyMix * 0.1;
+		double noiseBodyMix = tex.NoiseBodyMix * SynthStream.HitBodyMix;
 		var noiseComb = tex.NoiseComb > 0 ? new Comb() : null;
 		double nHold = 0;
 

@@ -532,11 +532,11 @@ public sealed class SynthStream
             _rng = new Rng(_seed * 2654435761UL + 1);
             // Each Unison voice gets its own fixed starting phase.
             for (int v = 0; v < 3; v++)
-                for (int k = 0; k < 64; k++)
+                for (int k = 0; k < MaxPartials; k++)
                 {
                     double p = _rng.NextDouble() * Math.PI * 2;
-                    _pc[v * 64 + k] = Math.Cos(p);
-                    _ps[v * 64 + k] = Math.Sin(p);
+                    _pc[v * MaxPartials + k] = Math.Cos(p);
+                    _ps[v * MaxPartials + k] = Math.Sin(p);
                 }
             _body.Reset(); _noiseBody.Reset(); _comb.Reset(); _held = 0;
             _lowpass.Reset(); _snapBand.Reset(); _bank?.Reset();
@@ -586,7 +586,7 @@ public sealed class SynthStream
             double tone = 0;
             for (int c = 0; c < _voices; c++)
             {
-                int off = c * 64;
+                int off = c * MaxPartials;
                 for (int k = 0; k < _play; k++)
                 {
                     int o = off + k;
@@ -769,7 +769,7 @@ public sealed class SynthStream
                 _freqs[p - 1] = freq * spread;
                 sumSq += a * a;
                 for (int c = 0; c < _voices; c++)
-                    _inc[c * 64 + p - 1] = 2 * Math.PI * freq * Math.Pow(2, uni[c] / 1200) / sr;
+                    _inc[c * MaxPartials + p - 1] = 2 * Math.PI * freq * Math.Pow(2, uni[c] / 1200) / sr;
                 nPlay = p;
             }
             // Normalized on all partials' energy, culled or not, so culling never changes the level.
@@ -792,7 +792,7 @@ public sealed class SynthStream
             for (int c = 0; c < _voices; c++)
                 for (int k = 0; k < nPlay; k++)
                 {
-                    int o = c * 64 + k;
+                    int o = c * MaxPartials + k;
                     double invMag = 1 / Math.Sqrt(_pc[o] * _pc[o] + _ps[o] * _ps[o]);
                     _pc[o] *= invMag; _ps[o] *= invMag;
                     if (k < _play)
