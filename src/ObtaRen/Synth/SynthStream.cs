@@ -300,14 +300,14 @@ public sealed class SynthStream
     static (int Offset, double[] Dry, double[] Send) RenderHit(HitPoint h, double rootHz, double captureRootHz, double sr, ulong seed, double character, TextureParams texture)
     {
         int offset = Math.Max(0, (int)(h.Time * sr));
-        double tex = rootHz / captureRootHz;
+        double ratio = rootHz / captureRootHz;
         // A captured body rings for its longest 60 dB decay, 6.9·Q/(πf) with f scaled by the
         // root against 261.63 Hz, capped at 1.5 s; other textures get a short fixed tail.
-        bool hi = texture.Id == "captured";
+        bool captured = texture.Id == "captured";
         // For example, Q 10 at ratio 1 with the root at 261.63 Hz rings 6.9·10/(π·261.63), about
         // 0.084 s.
-        double bodyTail = hi ? Math.Min(1.5, texture.Body.Where(r => r.Gain > 0).Max(r => r.Q * 6.9 / (Math.PI * r.FreqHz * rootHz / 261.63))) : 0.06;
-        double bodyMix = hi ? 0.8 : texture.NoiseBodyMix * HitBodyMix;
+        double bodyTail = captured ? Math.Min(1.5, texture.Body.Where(r => r.Gain > 0).Max(r => r.Q * 6.9 / (Math.PI * r.FreqHz * rootHz / 261.63))) : 0.06;
+        double bodyMix = captured ? 0.8 : texture.NoiseBodyMix * HitBodyMix;
         // A texture with a comb combs the hit's excitation too.
         var noiseBody = texture.NoiseComb > 0 ? new Comb() : null;
         // The comb period is one root period, with the root floored at 20 Hz. At 48 kHz that is at
@@ -325,9 +325,9 @@ public sealed class SynthStream
         // The snap: a bandpass at SnapBandHz(Brightness), shifted by the root ratio and kept
         // below Nyquist, with Q 1.2.
         var snap = new Biquad();
-        snap.SetBandpass(Math.Min(SnapBandHz(h.Brightness) * tex, sr * 0.45), 1.2, sr);
+        snap.SetBandpass(Math.Min(SnapBandHz(h.Brightness) * ratio, sr * 0.45), 1.2, sr);
         var body = new Body();
-        body.Configure(texture, rootHz, sr, texture.Id == "captured" ? null : (texture.BodyTracksPitch ? tex : null));
+        body.Configure(texture, rootHz, sr, texture.Id == "captured" ? null : (texture.BodyTracksPitch ? ratio : null));
         ShapeBank? bank = null;
         if (character > 0)
         {
@@ -335,18 +335,18 @@ public sealed class SynthStream
             if (shape is { Length: > 0 })
             {
                 bank = new ShapeBank(sr);
-                bank.SetShape(h.Shape, character, tex);
+                bank.SetShape(h.Shape, character, ratio);
             }
         }
         // The decay constant is a fifth of the duration, so the envelope reaches e⁻⁵ (about -43
         // dB) when the duration ends.
-        double attack = Math.Max(h.DurationSec, 0.005) / 5.0;
-        // Rigid 0.5 ms onset ramp, not scaled with the attack.
+        double decay = Math.Max(h.DurationSec, 0.005) / 5.0;
+        // Rigid 0.5 ms onset ramp, not scaled with the decay.
         double hitRamp = 0.0005 * sr;
         var dry = new double[n];
         for (int i = 0; i < n; i++)
         {
-            double env = (i < hitRamp ? i / hitRamp : 1) * Math.Exp(-(i / sr) / attack);
+            double env = (i < hitRamp ? i / hitRamp : 1) * Math.Exp(-(i / sr) / decay);
             double s = rng.NextBipolar() * env;
             if (bank != null) s = bank.Process(s);
             if (texture.NoiseHold > 1)
@@ -363,7 +363,7 @@ public sealed class SynthStream
         if (thump > 0)
         {
             var tone = new double[n];
-            double f0s = h.ThumpStartHz * tex, f0e = h.ThumpEndHz * tex;
+            double f0s = h.ThumpStartHz * ratio, f0e = h.ThumpEndHz * ratio;
             double halfLife = Math.Max(0.008, thumpSec * 0.5);
             // Partial weights come from HitPoint.ThumpHarmonic with the Buzz setting.
             int kMax = Math.Clamp((int)(0.45 * sr / Math.Max(f0s, f0e)), 1, 16);
@@ -579,7 +579,7 @@ public sealed class SynthStream
             if (!_blockValid || i < _bs || i >= _be) SetupBlock(i);
 
             double a = (double)(i - _bs) / (_be - _bs);
-            double hue = Math.Clamp(_st.Sat + (_en.Sat - _st.Sat) * a, 0, 1);  // Saturation: tone versus noise
+            double sat = Math.Clamp(_st.Sat + (_en.Sat - _st.Sat) * a, 0, 1);  // Saturation: tone versus noise
             double db = _st.Db + (_en.Db - _st.Db) * a;
             double value = _st.Value + (_en.Value - _st.Value) * a;
 
@@ -603,12 +603,12 @@ public sealed class SynthStream
             double noiseF = _rng.NextBipolar() * Math.Sqrt(3) * 0.5;
             if (_bankOn) noiseF = _bank!.Process(noiseF);
             var s = _st.Tex;
-            // toneW weights the noise path. At saturation 0 it is 1 and the tone is silent; at
+            // noiseW weights the noise path. At saturation 0 it is 1 and the tone is silent; at
             // saturation 1 only Breath remains. Square roots keep the mix at equal power.
-            double toneW = 1 - hue + s.Breath * hue;
-            double toneSig = hue > 0 ? (_hit ? tone : _body.Process(tone)) * Math.Sqrt(hue) : 0;
+            double noiseW = 1 - sat + s.Breath * sat;
+            double toneSig = sat > 0 ? (_hit ? tone : _body.Process(tone)) * Math.Sqrt(sat) : 0;
             double noiseSnap = 0;
-            if (toneW > 0)
+            if (noiseW > 0)
             {
                 if (s.NoiseHold > 1) { if (i % s.NoiseHold == 0) _held = noiseF; noiseF = _held; }
                 // The comb delay is one period of the current pitch, floored at 20 Hz.
@@ -617,9 +617,9 @@ public sealed class SynthStream
                 {
                     // Hits split their noise between the snap band and the body.
                     double bodyMixV = s.NoiseBodyMix * HitBodyMix;
-                    noiseSnap = ((1 - bodyMixV) * _snapBand.Process(noiseF) + bodyMixV * _noiseBody.Process(noiseF, 1)) * Math.Sqrt(toneW);
+                    noiseSnap = ((1 - bodyMixV) * _snapBand.Process(noiseF) + bodyMixV * _noiseBody.Process(noiseF, 1)) * Math.Sqrt(noiseW);
                 }
-                else toneSig += _noiseBody.Process(noiseF, s.NoiseBodyMix) * Math.Sqrt(toneW);
+                else toneSig += _noiseBody.Process(noiseF, s.NoiseBodyMix) * Math.Sqrt(noiseW);
             }
             if (_st.Tex.Distortion > 0)
                 toneSig = Math.Tanh(_drive * toneSig) / _tanhDrive;     // tanh overdrive
@@ -690,29 +690,29 @@ public sealed class SynthStream
             // The noise runs through the shape bank while the block is not pure tone. For a noise
             // layer the bank, bodies and filters follow the pitch ratio below.
             _bankOn = _shaped && (_st.Sat < 1 || _en.Sat < 1);
-            // This holds a frequency ratio, not cents: root over capture root times the pitch
+            // A frequency ratio: root over capture root times the pitch
             // offset for noise layers, and 1 for tonal layers.
-            double cents = _noise ? (_rootHz / _captureRootHz) * Math.Pow(2, (_st.Cents + _st.VibratoCents * Math.Sin(_modPhase)) / 1200) : 1;
-            if (_bankOn) _bank!.SetShape(_shape, _character, cents);
+            double ratio = _noise ? (_rootHz / _captureRootHz) * Math.Pow(2, (_st.Cents + _st.VibratoCents * Math.Sin(_modPhase)) / 1200) : 1;
+            if (_bankOn) _bank!.SetShape(_shape, _character, ratio);
             double trackCents = _st.Cents + _st.VibratoCents * Math.Sin(_modPhase);
             double f0 = _rootHz * Math.Pow(2, trackCents / 1200);
 
             _f0 = Math.Max(20, f0);
-            double? track = !_hit ? (_noise ? cents * (tex.BodyTracksPitch ? _captureRootHz / 261.63 : 1) : (double?)null)
-                : tex.Id == "captured" ? (_noise ? cents * _captureRootHz / 261.63 : (double?)null)
-                : (double?)(_noise ? cents : tex.BodyTracksPitch ? _rootHz / _captureRootHz : (double?)null);
+            double? track = !_hit ? (_noise ? ratio * (tex.BodyTracksPitch ? _captureRootHz / 261.63 : 1) : (double?)null)
+                : tex.Id == "captured" ? (_noise ? ratio * _captureRootHz / 261.63 : (double?)null)
+                : (double?)(_noise ? ratio : tex.BodyTracksPitch ? _rootHz / _captureRootHz : (double?)null);
             _body.Configure(tex, _rootHz, sr, track);
             _noiseBody.Configure(tex, _rootHz, sr, track);
             // A shaped noise voice opens its lowpass by ShapedNoiseLowpassOctaves. Either way the
             // cutoff is kept below 0.45·sr.
-            double cutoff = Math.Min(ToneLowpassHz(_st.Hue, f0, sr, _noise) * cents * (_noise && _bankOn ? ShapedNoiseLowpassScale : 1), sr * 0.45);
+            double cutoff = Math.Min(ToneLowpassHz(_st.Hue, f0, sr, _noise) * ratio * (_noise && _bankOn ? ShapedNoiseLowpassScale : 1), sr * 0.45);
             if (_vocalOn && _voiceness > 0)
                 // Voiceness opens the cutoff geometrically toward the ceiling at 0.45·sr.
                 cutoff = Math.Exp(Math.Log(cutoff) + (Math.Log(sr * 0.45) - Math.Log(cutoff)) * _voiceness);
             _lowpass.SetLowpass(cutoff, 0.707, sr);
             // A hit's snap band, centred by SnapBandHz on the hue and shifted by pitch.
             if (_hit)
-                _snapBand.SetBandpass(Math.Min(SnapBandHz(_st.Hue) * (_noise ? cents : _rootHz / _captureRootHz), sr * 0.45), 1.2, sr);
+                _snapBand.SetBandpass(Math.Min(SnapBandHz(_st.Hue) * (_noise ? ratio : _rootHz / _captureRootHz), sr * 0.45), 1.2, sr);
 
             _voices = tex.UnisonCents > 0.01 ? 3 : 1;
             // Voice 0 sits at the centre, and voices 1 and 2 are detuned down and up.
