@@ -208,11 +208,11 @@ public static class EarPick
             return [Span(t0, t1)];
         }
         var wins = new List<Win>();
-        foreach (var frac in new[] { loudestSec, t0 + 0.50 * (t1 - t0), t0 + 0.75 * (t1 - t0) })
+        foreach (var anchor in new[] { loudestSec, t0 + 0.50 * (t1 - t0), t0 + 0.75 * (t1 - t0) })
         {
             // The window is centred on the anchor but clamped so it stays within the part. This is
             // safe because the part is longer than three windows here.
-            double start = Math.Clamp(frac - WindowSec / 2, t0, t1 - WindowSec);
+            double start = Math.Clamp(anchor - WindowSec / 2, t0, t1 - WindowSec);
             // FirstFrame / 100 is the window start in seconds, rounded up to a frame. A window
             // starting within 0.15 s of a kept one is dropped, so windows never overlap and there
             // may be fewer than three.
@@ -380,18 +380,18 @@ public static class EarPick
         {
             double w = weight[f];
             if (w <= 0) { continue; }
-            double speech = 0;
+            double shapeSq = 0;
             for (int j = 0; j < heard.Shape[f].Length; j++)
             {
                 double d = heard.Shape[f][j] - target.Shape[f][j];
-                speech += d * d;
+                shapeSq += d * d;
             }
-            double speechDb = Math.Sqrt(speech / heard.Shape[f].Length);
+            double shapeDb = Math.Sqrt(shapeSq / heard.Shape[f].Length);
             // Flatness below -20 dB counts as -20, so very tonal frames differ by at most that
             // floor and not by noise-level detail.
             double flatGap = Math.Abs(Math.Max(heard.Flat[f], -20) - Math.Max(target.Flat[f], -20));
             double levelDb = Math.Abs(heard.Level[f] - levelOff - (target.Level[f] - targetLevel));
-            score += w * (speechDb + FlatWeight * flatGap + LevelWeight * levelDb);
+            score += w * (shapeDb + FlatWeight * flatGap + LevelWeight * levelDb);
         }
         lastFrames = score / wSum;
         lastOverall = Overall(heard, target);

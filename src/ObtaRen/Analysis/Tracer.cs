@@ -87,7 +87,7 @@ public static class Tracer
         {
             // When most of the energy is rough rather than voiced, its pitch
             // gives a sketch note for the whole sound.
-            double energy = 0, weakRough = 0;
+            double energy = 0, voicedEnergy = 0;
             var roughPool = new List<(double Note, double Amount)>();
             for (int i = 0; i < n; i++)
             {
@@ -98,7 +98,7 @@ public static class Tracer
                 energy += amount;
                 // This sums voiced energy; the sketch note is used only when it stays under 25% of
                 // all heard energy.
-                if (voiced[i]) weakRough += amount;
+                if (voiced[i]) voicedEnergy += amount;
                 else if (a.Periodicity[i] >= RoughMinPeriodicity
                          && a.PitchHz[i] >= Analyzer.MinF0 && a.PitchHz[i] <= RoughMaxHz)
                 {
@@ -109,7 +109,7 @@ public static class Tracer
             double roughWeight = roughPool.Sum(x => x.Amount);
             // The sketch needs voiced energy under 25%, rough energy over 30%, and at least ten
             // rough frames, so a few stray periodic frames cannot set it.
-            if (energy > 0 && weakRough < RoughVoicedShare * energy
+            if (energy > 0 && voicedEnergy < RoughVoicedShare * energy
                 && roughWeight > RoughShare * energy && roughPool.Count >= 10)
             {
                 double mainNote = WeightedMedian(roughPool);
@@ -283,12 +283,12 @@ public static class Tracer
                 // The first point is before the hit and the last is after it, so this index is at
                 // least 1. The point just before the hit is kept as the new start.
                 int first = pts.FindIndex(p => p.Time > hit.Time);
-                var removed = pts[first - 1].Clone();
-                removed.Time = Math.Round(hit.Time, 4);
+                var atHit = pts[first - 1].Clone();
+                atHit.Time = Math.Round(hit.Time, 4);
                 // The points up to the hit are removed, and a copy of the last one before it is
                 // placed exactly at the hit time.
                 pts.RemoveRange(0, first);
-                pts.Insert(0, removed);
+                pts.Insert(0, atHit);
             }
 
         // Two or more resonances count as harmonic; that makes hits and unbridged ribbons
@@ -1071,11 +1071,11 @@ public static class Tracer
                 int jLo = Lo(i), jHi = Hi(i);
                 // The difference is in MIDI units per second, since frame distance / 100 is
                 // seconds. A run shorter than the window gets 0.
-                double slopeCents = Mid(jHi) > Mid(jLo) ? Math.Abs(Slow(jHi) - Slow(jLo)) / ((Mid(jHi) - Mid(jLo)) / 100.0) : 0;
+                double slopeSemitonesPerSec = Mid(jHi) > Mid(jLo) ? Math.Abs(Slow(jHi) - Slow(jLo)) / ((Mid(jHi) - Mid(jLo)) / 100.0) : 0;
                 const double h = 1.5;
                 // A slope of 0 gives 1, a slope of 1.5 gives 0.525, and a large slope tends to
                 // 0.05.
-                s[i] = 0.05 + 0.95 / (1 + (slopeCents / h) * (slopeCents / h));
+                s[i] = 0.05 + 0.95 / (1 + (slopeSemitonesPerSec / h) * (slopeSemitonesPerSec / h));
             }
             f = e + 1;
         }
