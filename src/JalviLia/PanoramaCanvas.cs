@@ -96,7 +96,7 @@ public sealed class PanoramaCanvas {
 		// segment is dropped and the chain is broken at that point.
 		if (ca.a == 0 && cb.a == 0 || Len(a) < NearClip || Len(b) < NearClip) { Flush(); return; }
 		if (chain.Count == 0) chainStart = a;
-		double ang = Math.Acos((double)Math.Clamp(Dot(a, b) / (Len(a) * Len(b)), -1f, 1f));
+		double ang = Math.Acos(Math.Clamp(Dot(a, b) / (Len(a) * Len(b)), -1f, 1f));
 		// Half-degree pieces at most, and never more than 4096. For example, a 2.1 degree segment
 		// comes out as 5 pieces.
 		int n = Math.Clamp((int)Math.Ceiling(ang / MaxPieceRad), 1, 4096);

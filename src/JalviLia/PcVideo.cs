@@ -67,8 +67,8 @@ public static class PcVideo {
 				title, "LOOK AROUND: EACH SOUND IS WHERE IT WAS MIXED");
 			var logo = new CoilLogo();
 			Matrix placement = LogoPlacement(logo, out float halfH);
-			float w = halfH * 2;
-			CreditText.Draw(background, width, height, CreditLine, LogoDistance, LogoCentreY + halfH + CreditGap * w, CreditCap * w, CreditColour, CreditAlpha);
+			float logoHeight = halfH * 2;
+			CreditText.Draw(background, width, height, CreditLine, LogoDistance, LogoCentreY + halfH + CreditGap * logoHeight, CreditCap * logoHeight, CreditColour, CreditAlpha);
 			var canvas = new PanoramaCanvas(width, height, background);
 			// The canvas holds its own linear and NV12 copies, so this array can be let go.
 			background = null!; // only what the canvas read from it

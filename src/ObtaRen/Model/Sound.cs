@@ -78,7 +78,7 @@ public sealed class Sound
     {
         // The copy is made field by field, so a property added to Sound must also be added here or
         // the clone drops it.
-        var c = new Sound
+        return new Sound
         {
             Id = Id, RootMidi = RootMidi,
             Layers = Layers.Select(l => l.Clone()).ToList(),
@@ -91,7 +91,6 @@ public sealed class Sound
             TrimStartSec = TrimStartSec, TrimEndSec = TrimEndSec,
             FadeInSec = FadeInSec, FadeOutSec = FadeOutSec, DurationSec = DurationSec,
         };
-        return c;
     }
 }
 /// <summary>The customary note names, for readouts and the root-pitch entry box.</summary>
