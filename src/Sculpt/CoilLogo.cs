@@ -329,8 +329,7 @@ namespace Sculpt
             // beats per bar, beat 4.0 gives index 4, and 4 % 4 == 0 gives full level. Beat 5.0
             // gives 0.6. Max(1, …) keeps a zero or negative bar length from causing a division by
             // zero.
-            float level = ((long)b % Math.Max(1, beatsPerBar) == 0 ? 1f : 0.6f) * MathF.Exp(-u / RingDecay); // bar line brighter
-            return level;
+            return ((long)b % Math.Max(1, beatsPerBar) == 0 ? 1f : 0.6f) * MathF.Exp(-u / RingDecay); // bar line brighter
         }
 
         public void Draw(Matrix placement, double time, float strength = 1f, double beat = double.NaN, int beatsPerBar = 4, bool submit = true)

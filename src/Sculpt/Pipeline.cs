@@ -64,7 +64,7 @@ public static class Pipeline
                 if (cols.Length is < 3 or > 4 || !present.Contains(cols[1])) continue; // a mistyped row just doesn't show
                 // The optional fourth column is matched to HoldMode case-insensitively; an unknown
                 // name leaves Hold null rather than dropping the row.
-                HoldMode? hold = cols.Length == 4 && Enum.TryParse(cols[3], true, out HoldMode h) ? h : (HoldMode?)null;
+                HoldMode? hold = cols.Length == 4 && Enum.TryParse(cols[3], true, out HoldMode h) ? h : null;
                 entries.Add(new LibraryEntry(cols[0], cols[1], cols[2], hold));       // Group + File + Name
             }
         }

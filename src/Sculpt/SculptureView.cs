@@ -383,16 +383,16 @@ public sealed class SculptureView
                     p => double.IsNaN(p.PitchCents) ? 0 : p.PitchCents))
                 .Concat(sound.Hits.Select(h => Sculptor.HitCents(h, sound)))
                 .DefaultIfEmpty(0).ToList();
-            double span = cs.Min(), top = cs.Max();
+            double low = cs.Min(), top = cs.Max();
             metresPerCent = CoilPerOctave * PitchZoom / 1200.0;
             // The spine may use 60% of the height, or 90% when zoomed in. For example, a
             // two-octave span at 0.08 m per octave needs 0.16 m, which is over 0.15 m, so it is
             // shrunk to fit 0.15 m.
             double spineCap = Height * (PitchZoom > 1 ? 0.9 : 0.6);
-            if ((top - span) * metresPerCent > spineCap)
-                metresPerCent = spineCap / (top - span);
+            if ((top - low) * metresPerCent > spineCap)
+                metresPerCent = spineCap / (top - low);
             // The mid-pitch of the sound is centred at half the height.
-            pitchBase = Height / 2 - (span + top) / 2 * metresPerCent;
+            pitchBase = Height / 2 - (low + top) / 2 * metresPerCent;
         }
         rootName = sound.RootName;
         scaleRoot = sound.RootMidi;
@@ -596,12 +596,12 @@ public sealed class SculptureView
             phase += 2 * Math.PI * Math.Max(0, s.Rate) * (time - prevTime);
             prevTime = time;
             // Sine wave through the modulation cycle.
-            double hard = Math.Sin(phase);
-            double cents = s.Cents + s.Vibrato * VibratoZoom * hard;
+            double wave = Math.Sin(phase);
+            double cents = s.Cents + s.Vibrato * VibratoZoom * wave;
             var pos = Map(time, s.Db, cents, s.Value);
             // Tremolo shifts the dB that sets the vertical radius, so louder moments make a taller
             // ellipse. CoilRy caps it at 1.3 of the range.
-            float ry = CoilRy(s.Db + s.Tremolo * hard);
+            float ry = CoilRy(s.Db + s.Tremolo * wave);
             float rz = CoilRz(s.Hue);
             double sat = Math.Clamp(s.Sat, 0, 1);
             double th = 2 * Math.PI * i / CoilPointsPerTurn, poly = 1;
@@ -858,7 +858,7 @@ public sealed class SculptureView
     }
 
     /// <summary>Time line, root line, labels, loop markers and playhead glow for the coil view.</summary>
-    private void DrawCoilFrame(double? playheadSec, (double loop, double end)? loop,
+    private void DrawCoilFrame(double? playheadSec, (double start, double end)? loop,
         Color32 grey, Color32 dim, float xl, float xr)
     {
         var face = Quat.LookDir(0, 0, 1);
@@ -878,7 +878,7 @@ public sealed class SculptureView
                 TextStyles.RoomNumber, TextAlign.Center, TextAlign.Center);
         if (loop is not null)
         {
-            if (ShowLoopStart) DrawLoopMarker(TimeToX(loop.Value.loop), 1, CoilNearZ);
+            if (ShowLoopStart) DrawLoopMarker(TimeToX(loop.Value.start), 1, CoilNearZ);
             if (ShowLoopEnd) DrawLoopMarker(TimeToX(loop.Value.end), -1, CoilNearZ);
         }
         if (playheadSec is double p && p >= t0 && p <= t1)
@@ -964,7 +964,7 @@ public sealed class SculptureView
         }
     }
 
-    public void Draw(double? playheadSec, (double loop, double end)? loop)
+    public void Draw(double? playheadSec, (double start, double end)? loop)
     {
         if (!HasSound) return;
         if (!Thumbnail) DrawBackdrop();
@@ -1005,7 +1005,7 @@ public sealed class SculptureView
 
         if (loop is not null)
         {
-            if (ShowLoopStart) DrawLoopMarker(TimeToX(loop.Value.loop), 1, 0);
+            if (ShowLoopStart) DrawLoopMarker(TimeToX(loop.Value.start), 1, 0);
             if (ShowLoopEnd) DrawLoopMarker(TimeToX(loop.Value.end), -1, 0);
         }
         if (playheadSec is double p && p >= t0 && p <= t1)

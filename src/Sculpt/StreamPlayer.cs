@@ -3,7 +3,7 @@ using StereoKit;
 using ObtaRen.Model;
 using Sculpt.Spatial;
 using Sculpt.Music;
-using Lib = ObtaRen.Synth.SynthStream;
+using ObtaRen.Synth;
 using Sound = ObtaRen.Model.Sound;
 
 namespace Sculpt;
@@ -134,8 +134,8 @@ public sealed class StreamPlayer
 
     void Loop()
     {
-        var main = new Lib(Rate); // the audible stream
-        var aux  = new Lib(Rate); // rings on after a repeat seam
+        var main = new SynthStream(Rate); // the audible stream
+        var aux  = new SynthStream(Rate); // rings on after a repeat seam
         const int fade = 4800;    // 0.1 s fade-out of the previous cycle
         double[] auxBuf = new double[Chunk];
         long auxLeft = 0;
@@ -263,12 +263,12 @@ public sealed class StreamPlayer
                 if (passPeak > 0) peakEst = passPeak;
                 passPeak = 0;
             }
-            bool repeating = hold == HoldMode.Bounce && double.IsNaN(scrub);
+            bool bouncing = hold == HoldMode.Bounce && double.IsNaN(scrub);
             bool between   = BounceBetweenMarkers;
             // A block is clamped to 1..Chunk samples and sized to stop exactly at the next
             // turnaround or end. Direction changes and seams therefore fall on block boundaries.
             int samples = (int)Math.Clamp(Math.Ceiling(
-                (!repeating ? end - main.TimeSec : !between ? (main.Direction > 0 ? holdEnd - main.TimeSec : main.TimeSec - seekFrom)
+                (!bouncing ? end - main.TimeSec : !between ? (main.Direction > 0 ? holdEnd - main.TimeSec : main.TimeSec - seekFrom)
                                                             : (main.Direction > 0 ? (bounces < BouncesPerPass ? fadeAt : tail) - main.TimeSec : main.TimeSec - attackEnd)) * Rate),
                 1, Chunk);
             double i0 = main.TimeSec; int d0 = main.Direction; // which start this block belongs to

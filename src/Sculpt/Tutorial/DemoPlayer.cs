@@ -176,7 +176,7 @@ public sealed class DemoPlayer
 	/// <summary>
 	/// Where the shoulder a guiding hand reaches from sits, relative to the eye; mirrored across for the left hand.
 	/// </summary>
-	public static readonly Vec3 ElbowFromEye = new(0.2f, -0.5f, -0.1f);
+	public static readonly Vec3 ShoulderFromEye = new(0.2f, -0.5f, -0.1f);
 
 	ClipSource? voice;
 
@@ -329,7 +329,7 @@ public sealed class DemoPlayer
 	public Vec3 Reach(Vec3 at, bool right)
 	{
 		Vec3 eye = Eye;
-		Vec3 shoulder = eye + new Vec3(right ? ElbowFromEye.x : -ElbowFromEye.x, ElbowFromEye.y, ElbowFromEye.z);
+		Vec3 shoulder = eye + new Vec3(right ? ShoulderFromEye.x : -ShoulderFromEye.x, ShoulderFromEye.y, ShoulderFromEye.z);
 		Vec3 to = at - shoulder;
 		// Too close to the shoulder to give a stable direction, so a fixed one is used.
 		if (to.Length < 0.05f) return DefaultFwd(right);

@@ -190,13 +190,13 @@ public static class TutorialConfig
             else if (n > 1) p.Add(s.Id + ": both an .mp3 and a .wav (the .mp3 is used: delete the .wav)");
             // A step with hands text or advance text has something to animate, so a missing
             // animation matters only for these.
-            var done = s.Hands.Length > 0 || s.AdvanceOn.Length > 0;
+            var animatable = s.Hands.Length > 0 || s.AdvanceOn.Length > 0;
             bool made = TutorialFingerprints.Made.TryGetValue(s.Id, out var fp);
             // The checks are exclusive and run in order. A "Y" flag is reported alone, and the
             // stale or missing animation checks run only for steps left at "N".
             if (s.Regenerate == "Y") p.Add(s.Id + ": flagged for an animation update (regenerate: \"Y\")");
             else if (made && fp != Fingerprint(s)) p.Add(s.Id + ": its hands or advanceOn text changed since its animation was made: set regenerate to \"Y\"");
-            else if (!made && done) p.Add(s.Id + ": no animation has been made for it yet: set regenerate to \"Y\"");
+            else if (!made && animatable) p.Add(s.Id + ": no animation has been made for it yet: set regenerate to \"Y\"");
         }
         p.AddRange(DemoSoundProblems());
         // Only the song's presence is checked, so the stream is disposed unread.

@@ -189,11 +189,11 @@ public static class StillPanorama
         var cell = size / 7;          // the glyph's 7 rows, each a square of this angle
         var cw = cell * 6;            // 5 columns + a gap
         // The full text width: one cw per glyph, less the trailing gap.
-        var halfW = text.Length * cw - cell; var u0 = -halfW / 2;
+        var textWidth = text.Length * cw - cell; var u0 = -textWidth / 2;
         var v0 = size / 2;
         // The angle from the centre to the text block's corner, plus a margin, bounds the cap to
         // visit.
-        var radius = Math.Atan(Math.Sqrt(halfW * halfW / 4 + size * size / 4)) + 0.01;
+        var radius = Math.Atan(Math.Sqrt(textWidth * textWidth / 4 + size * size / 4)) + 0.01;
         var pix = Math.PI / height;
         ForCap(width, height, view, radius, (i, d) =>
         {
