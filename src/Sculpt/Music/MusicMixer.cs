@@ -598,8 +598,8 @@ public sealed class MusicMixer
 
         // Only buses that exist and fit in MaxBuses are cleared and placed; a voice whose bus is
         // out of range is ended in MixVoice.
-        int tracks = Math.Min(s.Buses.Item2.Length, MaxBuses);
-        for (int i = 0; i < tracks; i++) busUsed[i] = false;
+        int busCount = Math.Min(s.Buses.Item2.Length, MaxBuses);
+        for (int i = 0; i < busCount; i++) busUsed[i] = false;
         int ringing = 0, liveVoices = 0;
         chunkNo++;
         repeatCount = 0;
@@ -608,7 +608,7 @@ public sealed class MusicMixer
             ref Voice vo = ref voices[v];
             if (!vo.Active) continue;
             ringing++;
-            MixVoice(ref vo, s, n, tracks, ref liveVoices);
+            MixVoice(ref vo, s, n, busCount, ref liveVoices);
         }
         // Re-fires queued mid-chunk start at once and mix in the same chunk; bounded to four rounds.
         for (int rep = 0; repeatCount > 0 && rep < 4; rep++)
@@ -628,7 +628,7 @@ public sealed class MusicMixer
                 // the re-fire rounds sweep all slots again.
                 if (!vo.Active || vo.MixedChunk == chunkNo) continue;
                 ringing++;
-                MixVoice(ref vo, s, n, tracks, ref liveVoices);
+                MixVoice(ref vo, s, n, busCount, ref liveVoices);
             }
         }
 
@@ -636,7 +636,7 @@ public sealed class MusicMixer
         // at the limit rather than the slots in use.
         ActiveVoices = Math.Min(ringing, voiceLimit);
         ActiveLive = liveVoices;
-        PlaceBuses(s, tracks, n, mode, chCount);
+        PlaceBuses(s, busCount, n, mode, chCount);
         LimitAndOutput(n, outCh, chCount);
     }
 

@@ -343,12 +343,11 @@ public sealed class RoomStages
 
         // Footprints in the floor's plane: the horizontal planes' outlines and the boxes'.
         var regionSnaps = new HashSet<string>(planes.Select(p => p.Uuid));
-        // The name says walls, but this picks the near-horizontal planes that are neither floor
-        // nor ceiling, such as tables. They give footprints and tops; upright walls come from
-        // PlaneKind.Wall further down.
-        var walls = planes.Where(p => p.Kind is not (PlaneKind.Floor or PlaneKind.Ceiling) && MathF.Abs(p.Az.y) > 0.9f).ToList();
+        // The near-horizontal planes that are neither floor nor ceiling, such as tables. They
+        // give footprints and tops; upright walls come from PlaneKind.Wall further down.
+        var flatPlanes = planes.Where(p => p.Kind is not (PlaneKind.Floor or PlaneKind.Ceiling) && MathF.Abs(p.Az.y) > 0.9f).ToList();
         var footprints = new List<Vec2[]>();
-        foreach (var p in walls) footprints.Add(p.Outline.Select(o => Flat(floor.ToLocal(p.ToWorld(o)))).ToArray());
+        foreach (var p in flatPlanes) footprints.Add(p.Outline.Select(o => Flat(floor.ToLocal(p.ToWorld(o)))).ToArray());
         foreach (var b in boxes) footprints.Add(Footprint(b, floor));
 
         var floorCell = FloorCell;
@@ -392,7 +391,7 @@ public sealed class RoomStages
             foreach (var r in map.Tops)
             {
                 var name = "flat surface";
-                foreach (var pl in walls)
+                foreach (var pl in flatPlanes)
                     if (MathF.Abs(pl.O.y - r.Height) < 0.08f && RoomGeometry.Inside(pl.Outline, Flat(pl.ToLocal(r.Best)))) name = pl.Name;
                 foreach (var b in boxes)
                     if (MathF.Abs(b.TopY - r.Height) < 0.10f && RoomGeometry.Inside(Footprint(b, new Snap { O = new Vec3(0, r.Height, 0), Ax = new Vec3(1, 0, 0), Ay = new Vec3(0, 0, -1), Az = new Vec3(0, 1, 0) }), new Vec2(r.Best.x, -r.Best.z)))
@@ -403,7 +402,7 @@ public sealed class RoomStages
                 tops.Add(topSnap); mapOf[topSnap] = r.Id;
             }
         else
-            foreach (var p in walls)
+            foreach (var p in flatPlanes)
             {
                 var q = p;
                 // A plane facing down is mirrored to face up. Ay and Az are flipped together so
@@ -498,9 +497,8 @@ public sealed class RoomStages
                 }
             }
         }
-        // The name says horiz, but the test |Az.y| < 0.3 picks the upright planes that are not
-        // walls.
-        var horiz = planes.Where(p => p.Kind == PlaneKind.Other && MathF.Abs(p.Az.y) < 0.3f).ToList();
+        // The test |Az.y| < 0.3 picks the upright planes that are not walls.
+        var uprightPlanes = planes.Where(p => p.Kind == PlaneKind.Other && MathF.Abs(p.Az.y) < 0.3f).ToList();
         foreach (var v in mapWalls)
         {
             // Facing away from the player isn't a place to stand.
@@ -509,8 +507,8 @@ public sealed class RoomStages
             // Every box except the wall's own object leaves a keep-out shadow on the wall, taken
             // from its corners.
             foreach (var b in boxes) if (b.Uuid != v.Uuid) Keepout(b.Corners());
-            foreach (var p in walls) Keepout(p.Outline.Select(p.ToWorld));
-            foreach (var p in horiz) Keepout(p.Outline.Select(p.ToWorld), 0.15f);   // other upright planes: only when close
+            foreach (var p in flatPlanes) Keepout(p.Outline.Select(p.ToWorld));
+            foreach (var p in uprightPlanes) Keepout(p.Outline.Select(p.ToWorld), 0.15f);   // other upright planes: only when close
             void Keepout(IEnumerable<Vec3> pts, float maxDepth = PlayerClear)
             {
                 var x0 = float.MaxValue; var y0 = float.MaxValue; var x1 = float.MinValue; var y1 = float.MinValue; var d = float.MaxValue;
@@ -598,9 +596,8 @@ public sealed class RoomStages
         {
             var cs = b.Corners().Select(on.ToLocal).ToList();
             var x0 = cs.Min(c => c.x); var x1 = cs.Max(c => c.x);
-            // Named z, but these are plane-local y values, the same as the other footprint case.
-            var z0 = cs.Min(c => c.y); var z1 = cs.Max(c => c.y);
-            return [new Vec2(x0, z0), new Vec2(x1, z0), new Vec2(x1, z1), new Vec2(x0, z1)];
+            var y0 = cs.Min(c => c.y); var y1 = cs.Max(c => c.y);
+            return [new Vec2(x0, y0), new Vec2(x1, y0), new Vec2(x1, y1), new Vec2(x0, y1)];
         }
         var h = (v + 1) % 3; var k = (v + 2) % 3;
         var du = b.Axes[h] * b.Half[h]; var dv = b.Axes[k] * b.Half[k];
