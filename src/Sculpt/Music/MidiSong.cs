@@ -131,28 +131,28 @@ public static class MidiSong
                 {
                     if (p >= end) break;
                     byte kind = b[p++];
-                    int q2len = Var();
-                    int q0 = p;
-                    p = Math.Min(end, p + q2len);
+                    int metaLen = Var();
+                    int metaStart = p;
+                    p = Math.Min(end, p + metaLen);
                     switch (kind)
                     {
                         case 3  when name.Length == 0:
-                            name = Encoding.UTF8.GetString(b, q0, p - q0).Trim();
+                            name = Encoding.UTF8.GetString(b, metaStart, p - metaStart).Trim();
                             break;
-                        case 81 when q2len >= 3:
+                        case 81 when metaLen >= 3:
                             // A tempo is three big-endian bytes of microseconds per quarter note,
                             // e.g. 500000 is 120 quarters a minute.
-                            data.Tempos.Add((t, (b[q0] << 16) | (b[q0 + 1] << 8) | b[q0 + 2]));
+                            data.Tempos.Add((t, (b[metaStart] << 16) | (b[metaStart + 1] << 8) | b[metaStart + 2]));
                             break;
-                        case 88 when q2len >= 2 && data.Time == null:
+                        case 88 when metaLen >= 2 && data.Time == null:
                             // The denominator is stored as a power of two; capping the power at 6
                             // keeps the bottom at 64 or less, e.g. a stored 2 gives 4.
-                            data.Time = (b[q0], 1 << Math.Min(6, (int)b[q0 + 1]));
+                            data.Time = (b[metaStart], 1 << Math.Min(6, (int)b[metaStart + 1]));
                             break;
-                        case 89 when q2len >= 2 && data.Key == null:
+                        case 89 when metaLen >= 2 && data.Key == null:
                             // The key is stored as signed sharps, negative for flats, and a mode
                             // byte of 1 for minor.
-                            data.Key = ((sbyte)b[q0], b[q0 + 1] == 1);
+                            data.Key = ((sbyte)b[metaStart], b[metaStart + 1] == 1);
                             break;
                     }
                     continue;
@@ -167,9 +167,9 @@ public static class MidiSong
                 int d0 = p < end ? b[p] : 0;
                 // Program change and channel pressure carry one data byte; every other channel
                 // event carries two.
-                int two = kind2 is 0xC0 or 0xD0 ? 1 : 2;
-                int d1 = two == 2 && p + 1 < end ? b[p + 1] : 0;
-                p += two;
+                int dataBytes = kind2 is 0xC0 or 0xD0 ? 1 : 2;
+                int d1 = dataBytes == 2 && p + 1 < end ? b[p + 1] : 0;
+                p += dataBytes;
                 // A note-on with velocity zero is a note-off, so it closes a note rather than
                 // opening one.
                 if (kind2 == 0x90 && d1 > 0)
@@ -555,10 +555,10 @@ public static class MidiSong
         {
             // Notes are matched at 1/48 of a beat, which holds both quarter and third divisions
             // exactly, e.g. beat 1/3 becomes 16.
-            var gap = ((long)Math.Round(n.Beat * 48), n.Midi);
+            var slot = ((long)Math.Round(n.Beat * 48), n.Midi);
             // The first note kept is changed in place, so later duplicates only raise its velocity
             // and length.
-            if (!held.TryGetValue(gap, out var kept)) { held[gap] = n; continue; }
+            if (!held.TryGetValue(slot, out var kept)) { held[slot] = n; continue; }
             kept.Velocity = Math.Max(kept.Velocity, n.Velocity);
             kept.Length = Math.Max(kept.Length, n.Length);
         }
@@ -586,11 +586,11 @@ public static class MidiSong
             var distinct = starts.Where(b => Math.Abs(b - Math.Round(b)) < 1e-6).Select(b => (long)Math.Round(b)).Distinct().ToList();
             // The span counts both end beats, e.g. notes from beat 0 to beat 7 give a span of 8.
             double span = starts.Max() - starts.Min() + 1;
-            double beatsPerBar01 = distinct.Count / span;
-            if (beatsPerBar01 < 0.6) continue;
+            double coverage = distinct.Count / span;
+            if (coverage < 0.6) continue;
             // Weighted by the note count, so a busy part outranks a sparse one
             // that keeps to the beat as well.
-            double score = beatsPerBar01 * g.Notes.Count;
+            double score = coverage * g.Notes.Count;
             if (score > best) { best = score; kick = g; }
         }
         if (kick == null) return;
