@@ -65,7 +65,7 @@ public readonly record struct VisTraits(
 	public static VisTraits Of(Enhance.Profile p, Enhance.Env e, Sound? sound)
 	{
 		// A build of 0 gives 1, a build of 0.15 s or more gives 0; 0.075 s gives 0.5.
-		float attack = Math.Clamp(1 - (float)e.Build / 0.15f, 0, 1);
+		float attack = Math.Clamp(1 - e.Build / 0.15f, 0, 1);
 
 		// Signature move: where the pitch ends up vs where it starts (ignoring
 		// the quiet ends below 15% of the peak loudness), plus the strongest
@@ -105,7 +105,7 @@ public readonly record struct VisTraits(
 			: Contour.Flat;
 
 		// Timbre change: mean absolute channel deviation from the average colour, 0..1.
-		float bright = 0;
+		float timbreChange = 0;
 		var cols = p.Col;
 		if (cols.Length > 1)
 		{
@@ -113,10 +113,10 @@ public readonly record struct VisTraits(
 			foreach (var c in cols) { mr += c.r; mg += c.g; mb += c.b; }
 			mr /= cols.Length; mg /= cols.Length; mb /= cols.Length;
 			foreach (var c in cols)
-				bright += MathF.Abs(c.r - mr) + MathF.Abs(c.g - mg) + MathF.Abs(c.b - mb);
+				timbreChange += MathF.Abs(c.r - mr) + MathF.Abs(c.g - mg) + MathF.Abs(c.b - mb);
 			// Three channels each up to 255 apart; the 1.5 divisor sets how much deviation reads
 			// as full change.
-			bright = Math.Clamp(bright / cols.Length / 255f / 1.5f, 0f, 1f);
+			timbreChange = Math.Clamp(timbreChange / cols.Length / 255f / 1.5f, 0f, 1f);
 		}
 
 		// A missing Hold counts as no hold.
@@ -128,10 +128,10 @@ public readonly record struct VisTraits(
 
 		// Family classification.
 		VisFamily family;
-		bool impact = false;
+		bool noisy = false;
 		// Percussive and noisy is the only case flagged as noisy; the checks run in order and the
 		// first match picks the family.
-		if (p.Percussive && p.Noise > 0.45f) { family = VisFamily.Impact; impact = true; }
+		if (p.Percussive && p.Noise > 0.45f) { family = VisFamily.Impact; noisy = true; }
 		else if (!p.Percussive && contour == Contour.Rising && moveSemi >= 4f) family = VisFamily.Riser;
 		else if (contour == Contour.Falling && moveSemi <= -4f) family = VisFamily.Fall;
 		else if (!p.Percussive && p.Noise > 0.6f) family = VisFamily.Texture;
@@ -146,10 +146,10 @@ public readonly record struct VisTraits(
 		VisEffect? forced = null;
 		bool familyForced = false;
 
-		return new(family, impact,
+		return new(family, noisy,
 			attack, e.SustainLevel, e.Hold + e.SustainSec, e.DecaySec,
 			contour, moveSemi, p.Noise, p.Bright, p.VibratoCents, p.ModRateHz,
-			tremolo, bright, loops, dur, p.Wet,
+			tremolo, timbreChange, loops, dur, p.Wet,
 			forced, familyForced, PeakDbOf(sound));
 	}
 
