@@ -128,12 +128,12 @@ public sealed class EmitterPlaces
         Vec3 rigX = toWorld.TransformNormal(new Vec3(1, 0, 0));   // rig →world columns
         object key = knows ? st.RoomKey : null;
         int budget = PerFrame;
-        int starve = cursor, cur = cursor;                   // first track to check / where the cursor left off
+        int start = cursor, cur = cursor;                   // first track to check / where the cursor left off
         for (int k = 0; k < count; k++)
         {
             // The scan starts at the cursor and wraps, so the PerFrame budget rotates fairly. With
             // count 5 and cursor 3, the order is 3, 4, 0, 1, 2.
-            int i = (starve + k) % count;
+            int i = (start + k) % count;
             var r = slots[i];
             var src = sourceOf(i);
             bool dirty = !r.Have || r.Mist != mist || r.Room != key
@@ -147,10 +147,10 @@ public sealed class EmitterPlaces
             // and is retried next frame.
             r.Src = src; r.HeadW = headW; r.RigO = rigA; r.RigX = rigX;
             r.Room = key; r.Mist = mist;
-            var beat = Place(i, src, r);
+            var placed = Place(i, src, r);
             // A first placement snaps; a change fades from where it is drawn now.
-            r.Prev = r.Have ? Get(i, now) : beat;
-            r.Cur = beat;
+            r.Prev = r.Have ? Get(i, now) : placed;
+            r.Cur = placed;
             r.SwitchAt = r.Have ? now : double.NegativeInfinity;
             r.Have = true;
             Recomputed++;
@@ -266,13 +266,13 @@ public sealed class EmitterPlaces
             }
         }
         if (bestSc == float.MaxValue) return Air(sw, realD, slot);
-        bool win = false;
+        bool beyond = false;
         // The sound is well past the centre hit, for example realD 5 m against a centre hit at 2
         // m, since 5 > 2·1.6 + 1 = 4.2. The surface is then taken along the true direction and
         // marked Beyond.
         if (winHd > 0 && realD > winHd * 1.6f + 1)
         {
-            win = true;
+            beyond = true;
             bestHd = winHd; bestP = winP; bestR = ray;
         }
         else if (realD < minHd - CrossFade
@@ -289,9 +289,9 @@ public sealed class EmitterPlaces
         // head. When the head is straight above or below, +Z stands in.
         if (MathF.Abs(n.y) > .7f)
         {
-            Vec3 wallHead = headW - bestP; wallHead.y = 0;
-            Vec3 wallRight = wallHead.Length > 1e-3f ? Norm(wallHead) : new Vec3(0, 0, 1);
-            a = Norm(Vec3.Cross(n, wallRight));
+            Vec3 toHead = headW - bestP; toHead.y = 0;
+            Vec3 flatToHead = toHead.Length > 1e-3f ? Norm(toHead) : new Vec3(0, 0, 1);
+            a = Norm(Vec3.Cross(n, flatToHead));
             b = Vec3.Cross(n, a);
         }
         else
@@ -326,7 +326,7 @@ public sealed class EmitterPlaces
         {
             At = toRig.Transform(at), N = Norm(toRig.TransformNormal(n)),
             A = Norm(toRig.TransformNormal(a)), B = Norm(toRig.TransformNormal(b)),
-            Type = type, Beyond = win, Scale = Math.Clamp(bestHd / MathF.Max(realD, CrossFade), .35f, 2f),
+            Type = type, Beyond = beyond, Scale = Math.Clamp(bestHd / MathF.Max(realD, CrossFade), .35f, 2f),
             Free = free,
             Clear = clr, FloorY = floorRig,
             PathId = i, Bounded = true,
