@@ -868,7 +868,7 @@ public sealed class Enhance
         shape.HoldTo = env.Build + env.Hold;
         if (kind == Style.Bloom)
         {
-            shape.DrawSec = Math.Clamp((double)(env.Build + env.Hold + env.SustainSec), 0.3, 4.0);
+            shape.DrawSec = Math.Clamp(env.Build + env.Hold + env.SustainSec, 0.3, 4.0);
             shape.Life = (env.DecaySec * 1.5f + 0.5f) * (lively ? 1f : 0.7f);
             shape.Size *= 0.85f + 0.3f * Math.Max(env.SustainLevel, env.Hold > 0.2f ? 1f : 0.5f);
             return;

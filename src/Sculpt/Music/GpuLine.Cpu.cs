@@ -345,8 +345,7 @@ public static class GpuLineCpu
         // Trem.w packs a count in multiples of 16 and a stride in the remainder; 35 gives n = 2
         // and stride 3.
         float n = MathF.Floor(l.Trem.w / 16f + 0.01f), stride = l.Trem.w - n * 16;
-        float th = MathF.Tau * (stride + u) / MathF.Max(n, 1);
-        return th;
+        return MathF.Tau * (stride + u) / MathF.Max(n, 1);
     }
 
     // The point of a line at (age, u), by kind, then tumbled and folded at the plane.

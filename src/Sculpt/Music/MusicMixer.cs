@@ -1222,8 +1222,7 @@ public sealed class MusicMixer
         if (v.FadeLeft == 0) return 0.0;
         // The fade is linear, from FadeLeft/FadeLen down to zero; FadeLen at least 1 guards a
         // zero-length fade.
-        double g = v.FadeLeft-- / (double)Math.Max(1, v.FadeLen);
-        return g;
+        return v.FadeLeft-- / (double)Math.Max(1, v.FadeLen);
     }
 
     /// <summary>A voice that starts partway into its body ramps in over its first samples.</summary>

@@ -222,8 +222,7 @@ public static class SongFile
         {
             // Only the click carries bars and notes in its track; the other channels' grids are
             // written per section in LanesOf.
-            var clicked = ch.IsClick;
-            var kept = clicked ? click : null;
+            var kept = ch.IsClick ? click : null;
             return new TrackData(
                 ch.IsClick,
                 ch.Name,
@@ -235,7 +234,7 @@ public static class SongFile
                 ch.Volume,
                 ch.Place is { } p ? [p.X, p.Y, p.Z] : null,
                 kept?.Bars,
-                clicked && kept != null ? NotesOf(kept) : null,
+                kept != null ? NotesOf(kept) : null,
                 ch.Visual is { } v ? v.ToString() : null);
         }).ToList();
         // Lanes are written in channel order with the click left out, so lane i belongs to the
