@@ -783,7 +783,8 @@ public sealed class RoomStages
         var scale = Math.Clamp(Len(placeW - head) / Math.Max(dist, 0.5f), 0.3f, 1f);
         scale = Math.Min(scale, Math.Max(0.3f, radius / 0.8f));
         // Surface anchors are raised 5 mm along the plane's normal, off the plane.
-        var anchor = toRig.Transform(surface.Kind == SurfaceKind.Air ? placeW : placeW + builtToWorld.TransformNormal(surface.Plane.Az) * 0.005f);
+        var n = builtToWorld.TransformNormal(surface.Plane.Az);
+        var anchor = toRig.Transform(surface.Kind == SurfaceKind.Air ? placeW : placeW + n * 0.005f);
         st.OnSurface = true;
         st.Surface = place.Surface;
         st.Radius = radius;
@@ -799,7 +800,6 @@ public sealed class RoomStages
         else if (surface.Kind == SurfaceKind.Wall)
         {
             // Upright against the wall, as deep as the room in front of it allows.
-            var n = builtToWorld.TransformNormal(surface.Plane.Az);
             // Measured out from the wall between 15 cm and 80 cm, and at least 37.5 cm, the 2.5 ×
             // start floor.
             var depth = FreeAlong(b, place.World, surface.Plane.Az, 0.15f, 0.8f);
