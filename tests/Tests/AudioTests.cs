@@ -8,6 +8,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>Spatial encoding, loudness metering and the tutorial's demo player.</summary>
+[Collection("Ghost hands")]
 public class AudioTests
 {
     const int Rate = 48000;

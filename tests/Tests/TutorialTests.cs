@@ -6,7 +6,12 @@ using Xunit;
 
 namespace Tests;
 
+/// <summary>Tests that drive a DemoPlayer: GhostHand poses the hands in one shared rig, so they take turns.</summary>
+[CollectionDefinition("Ghost hands")]
+public sealed class GhostHandsCollection;
+
 /// <summary>The tutorial: a training's lesson, played over the editor.</summary>
+[Collection("Ghost hands")]
 public class TutorialTests
 {
     [Fact]
